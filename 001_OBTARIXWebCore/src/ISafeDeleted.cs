@@ -1,0 +1,6 @@
+namespace OBTARIX.WebCore;
+
+public interface ISafeDeleted
+{
+	DateTime? DeleteTime { get; set; }
+}

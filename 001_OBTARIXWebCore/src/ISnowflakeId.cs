@@ -1,0 +1,6 @@
+namespace OBTARIX.WebCore;
+
+public interface ISnowflakeId
+{
+	long NextId(); //生成下个ID
+}

@@ -1,0 +1,6 @@
+namespace OBTARIX.WebCore;
+
+public interface IStatus
+{
+	bool Status { get; set; }
+}

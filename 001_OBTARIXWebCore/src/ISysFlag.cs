@@ -1,0 +1,6 @@
+namespace OBTARIX.WebCore;
+
+public interface ISysFlag
+{
+    bool SysFlag { get; set; }
+}

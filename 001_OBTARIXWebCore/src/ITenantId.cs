@@ -1,0 +1,6 @@
+namespace OBTARIX.WebCore;
+
+public interface ITenantId
+{
+	long? TenantId { get; set; }
+}

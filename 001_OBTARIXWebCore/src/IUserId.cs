@@ -1,0 +1,7 @@
+namespace OBTARIX.WebCore;
+
+public interface IUserId
+{
+	long? CreateUserId { get; set; }
+	string CreateUserName { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace OBTARIX.WebSystem;
+
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
+public class NonUseSafetyBehaviorAttribute : Attribute
+{
+
+}

@@ -1,0 +1,9 @@
+namespace OBTARIX.WebSystem;
+
+
+
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
+public class SafetyBehaviorAttribute : Attribute
+{
+    public SafetyBehaviorMode Mode { get; set; } 
+}

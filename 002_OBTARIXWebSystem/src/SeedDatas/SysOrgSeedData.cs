@@ -1,0 +1,23 @@
+namespace OBTARIX.WebSystem.SeedDatas;
+
+/// <summary>
+/// 组织表种子数据
+/// </summary>
+public class SysOrgSeedData : IEntitySeedData<SysOrg>
+{
+    public IEnumerable<SysOrg> HasData()
+    {
+        return [
+            new SysOrg {
+                Id = 1300000000101,
+                DirectorId = 1300000000111,
+                TenantId = 1300000000001,
+                ParentId = 0,
+                Name = "星河数码",
+                OrderNo = 1,
+                Code = string.Empty,
+                Remark = "系统默认"
+            }
+        ];
+    }
+}
