@@ -1,9 +1,3 @@
-using OBTARIX.Common.SerializerNames;
-using OBTARIX.WebCore.ActionFilterNames;
-using OBTARIX.WebCore.ExceptionFilterNames;
-using OBTARIX.WebCore.JWT;
-using OBTARIX.WebCore.StateNames;
-using OBTARIX.WebCore.SundryNames;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;

@@ -87,7 +87,7 @@ namespace OBTARIX.WebCore
             // SqlSugar's static setting for dynamic expression parsing is set first, before any
             // service exists that could use it.
             StaticConfig.DynamicExpressionParserType = typeof(DynamicExpressionParser);
-            var builder = WebApplication.CreateBuilder(Environment.GetCommandLineArgs());
+            var builder = WebApplication.CreateBuilder(Environment.GetCommandLineArgs()[1..]);
             this.builder = builder;
             services = builder.Services;
             configuration = builder.Configuration;

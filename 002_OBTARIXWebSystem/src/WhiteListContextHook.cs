@@ -5,11 +5,13 @@ using OBTARIX.WebSystem.Attributes;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 namespace OBTARIX.WebSystem;
 
 /// <summary>
 /// 白名单服务
 /// </summary>
+[DependencyInjection(AsType = typeof(IMessageReceivedContextHook), Lifetime = ServiceLifetime.Singleton)]
 public class WhiteListContextHook : IMessageReceivedContextHook
 {
 

@@ -19,12 +19,12 @@ namespace OBTARIX.WebSystem.Controllers;
 [Authorize]
 public class SysAuthController : GeneralController
 {
-    private Lazy<Logger<SysAuthController>> logger;
+    private Lazy<ILogger<SysAuthController>> logger;
     private Lazy<ISixLaborsCaptcha> captcha;
 
     public SysAuthController()
     {
-        logger = this.GetRequiredLazyService<Logger<SysAuthController>>();
+        logger = this.GetRequiredLazyService<ILogger<SysAuthController>>();
         captcha = this.GetRequiredLazyService<ISixLaborsCaptcha>();
     }
 
@@ -156,12 +156,12 @@ public class SysAuthController : GeneralController
         List<Claim> otherClaims = new List<Claim>();
 
         // 可访问的数据范围，取所有角色权限的「并集」
-        var finalDataScope = DataScopeEnum.None;
+        var finalDataScope = DataScopeEnum.Self;
         entity.User.SysRoles?.ForEach(role => finalDataScope |= role.DataScope);
 
         // 自定义权限
         // - 选择本部门和下级时，需要将下属的部门写入载体中
-        if (entity.User.OrgId is not null && entity.User.OrgId != 0 && finalDataScope.HasFlag(DataScopeEnum.WithSubordinates))
+        if (entity.User.OrgId is not null && entity.User.OrgId != 0 && finalDataScope.HasFlag(DataScopeEnum.DeptChild))
         {
             var orgs = await Db.Queryable<SysOrg>().ToTreeAsync(t => t.Children, t => t.ParentId, entity.User.OrgId);
             if (orgs.Count > 0)
@@ -219,7 +219,7 @@ public class SysAuthController : GeneralController
         var jwtConfig = Config.GetConfig<JwtConfig>();
 
         // 统计所有角色的数据范围权限
-        var finalDataScope = DataScopeEnum.None;
+        var finalDataScope = DataScopeEnum.Self;
         user.SysRoles?.ForEach(role => finalDataScope |= role.DataScope);
         
         claims = [

@@ -78,7 +78,7 @@ namespace OBTARIX.WebSystem.Controllers
                 Id = commonRoleId,
                 TenantId = tenantId,
                 Name = "通用",
-                DataScope = DataScopeEnum.OnlyHimself,
+                DataScope = DataScopeEnum.Self,
                 Remark = $"【租户-{info.Name}】系统自动创建",
                 SysFlag = true
             };

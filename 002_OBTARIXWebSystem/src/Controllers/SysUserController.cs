@@ -217,7 +217,7 @@ namespace OBTARIX.WebSystem.Controllers
                     await Db.Insertable(userRoles).ExecuteCommandAsync();
                 }
                 Db.Ado.CommitTran();
-                await this.GetRoleMenuIds(userId, false);
+                await this.GetUserRoleIds(userId, false);
             }
             catch (Exception e)
             {

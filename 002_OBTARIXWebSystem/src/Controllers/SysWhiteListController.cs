@@ -7,7 +7,6 @@
 using OBTARIX.WebCore;
 using OBTARIX.WebSystem.Common;
 using OBTARIX.WebSystem.Entitys;
-using OBTARIX.WebSystem.Hook;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using SqlSugar;

@@ -13,7 +13,7 @@ public class SysRoleSeedData : IEntitySeedData<SysRole>
                 TenantId = 1300000000001,
                 Code = "super_role",
                 Name = "超级管理员",
-                DataScope = DataScopeEnum.ALL,
+                DataScope = DataScopeEnum.All,
                 SysFlag = true,
                 Disabled = true,
                 Remark = "系统默认"
@@ -23,7 +23,7 @@ public class SysRoleSeedData : IEntitySeedData<SysRole>
                 TenantId = 1300000000001,
                 Code = "admin_role",
                 Name = "系统管理员",
-                DataScope = DataScopeEnum.ALL,
+                DataScope = DataScopeEnum.All,
                 SysFlag = true,
                 Disabled = true,
                 Remark = "系统默认"

@@ -1,0 +1,11 @@
+global using System.ComponentModel.DataAnnotations;
+global using Microsoft.AspNetCore.Http;
+global using Microsoft.AspNetCore.Mvc;
+global using Microsoft.Extensions.Configuration;
+global using Microsoft.Extensions.Logging;
+global using OBTARIX.WebCore;
+global using OBTARIX.WebSystem.Entitys;
+global using SqlSugar;
+global using OBTARIX.WebSystem.Common.Captcha;
+global using Microsoft.Extensions.Caching.Distributed;
+global using Extensions = OBTARIX.WebCore.Extensions;

@@ -1,0 +1,11 @@
+using OBTARIX.WebCore;
+using OBTARIX.WebSystem.Controllers;
+
+new WebApp()
+    .AddControllers(typeof(SysAuthController).Assembly)
+    .AddCors()
+    .AddAuthentication()
+    .AddUnifiedCache()
+    .AddUnifiedDb()
+    .AddSwagger()
+    .Run();
