@@ -111,12 +111,13 @@ public static class Extensions
 	public static string Salt(this string hash, string salt) => (hash + salt).GetMD5();
 
 	/// <summary>
-	/// Signs the claims with HS256 and returns the token text; token is its parsed form.
+	/// Signs the claims with HS256 and returns the token text; token is its parsed form. A unique
+	/// jti gives each login a token, and so a cache entry, of its own.
 	/// </summary>
 	public static string CreateJwtSecurityToken(IEnumerable<Claim> claims, string secret, string issuer, string audience, out JwtSecurityToken token)
 	{
 		var credentials = new SigningCredentials(new SymmetricSecurityKey(secret.GetBytes()), SecurityAlgorithms.HmacSha256);
-		var text = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(issuer, audience, claims, signingCredentials: credentials));
+		var text = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(issuer, audience, claims.Append(new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString())), signingCredentials: credentials));
 		token = new JwtSecurityToken(text);
 		return text;
 	}

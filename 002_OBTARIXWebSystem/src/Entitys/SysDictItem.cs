@@ -36,5 +36,5 @@ public class SysDictItem : EntityBase, ITree<SysDictItem>, IStatus
     public virtual bool Status { get; set; } = true;
 
     [SugarColumn(IsIgnore = true)]
-    public virtual List<SysDictItem> Children { get; set; } = null!;
+    public virtual List<SysDictItem>? Children { get; set; }
 }

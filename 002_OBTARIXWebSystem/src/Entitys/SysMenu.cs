@@ -30,5 +30,5 @@ public class SysMenu : EntityBase, ITree<SysMenu>, IStatus, ISysFlag
     public virtual bool SysFlag { get; set; }
 
     [SugarColumn(IsIgnore = true)]
-    public virtual List<SysMenu> Children { get; set; } = null!;
+    public virtual List<SysMenu>? Children { get; set; }
 }

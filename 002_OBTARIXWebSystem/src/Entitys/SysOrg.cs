@@ -30,5 +30,5 @@ public class SysOrg : EntityTenant, ITree<SysOrg>, IStatus, ISysFlag
     public virtual string? Remark { get; set; }
 
     [SugarColumn(IsIgnore = true)]
-    public virtual List<SysOrg> Children { get; set; } = null!;
+    public virtual List<SysOrg>? Children { get; set; }
 }
