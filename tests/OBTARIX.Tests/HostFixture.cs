@@ -25,7 +25,7 @@ public class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(HostFixture).Assembly));
+        builder.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(HostFixture).Assembly).AddControllersAsServices());
 
     public async Task InitializeAsync()
     {
