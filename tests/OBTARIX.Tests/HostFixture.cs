@@ -18,10 +18,16 @@ public class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public const string AdminPassword = "e10adc3949ba59abbe56e057f20f883e";
 
-    public HostFixture()
+    private readonly Dictionary<string, string?> settings;
+
+    public HostFixture() : this([]) { }
+
+    /// <summary>Settings given as environment variables, which the host reads as it is built.</summary>
+    internal HostFixture(Dictionary<string, string?> settings)
     {
-        Environment.SetEnvironmentVariable("Db__ConnectionStrings__Sqlite", $"DataSource={Path.Combine(Path.GetTempPath(), $"obtarix-{Guid.NewGuid():N}.db")}");
-        Environment.SetEnvironmentVariable("Db__EnableConsoleSql", "false");
+        settings["Db__ConnectionStrings__Sqlite"] = $"DataSource={Path.Combine(Path.GetTempPath(), $"obtarix-{Guid.NewGuid():N}.db")}";
+        settings["Db__EnableConsoleSql"] = "false";
+        this.settings = settings;
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
@@ -29,7 +35,9 @@ public class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        foreach (var (key, value) in settings) Environment.SetEnvironmentVariable(key, value);
         CreateClient();
+        foreach (var key in settings.Keys) Environment.SetEnvironmentVariable(key, null);
         await Services.GetRequiredService<IAppInitializationState>().DatabaseInitializationTask.WaitAsync(TimeSpan.FromSeconds(60));
     }
 
