@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -150,7 +151,7 @@ internal sealed class SugarContext : DbContext
         var array = Array.CreateInstance(prop.PropertyType, values.Count);
         for (var i = 0; i < values.Count; i++) array.SetValue(values[i], i);
         var e = Expression.Parameter(t, "e");
-        var body = Expression.Call(typeof(Enumerable), nameof(Enumerable.Contains), [prop.PropertyType], Expression.Constant(array), Expression.Property(e, prop));
+        var body = Expression.Call(typeof(Enumerable), nameof(Enumerable.Contains), [prop.PropertyType], QueryableOps.Parameter(array, array.GetType()), Expression.Property(e, prop));
         var q = filtered ? Client.Filtered(this, t, false, []) : SetOf(t);
         return QueryableOps.Where(q, Expression.Lambda(body, e)).Cast<object>().ToList();
     }
@@ -165,6 +166,10 @@ internal static class QueryableOps
 {
     public static IQueryable Where(IQueryable q, LambdaExpression predicate) =>
         q.Provider.CreateQuery(Expression.Call(typeof(Queryable), nameof(Queryable.Where), [q.ElementType], q.Expression, Expression.Quote(predicate)));
+
+    /// <summary>A value that EF Core sends as a SQL parameter rather than writing it into the SQL.</summary>
+    public static Expression Parameter(object? value, Type type) =>
+        Expression.Convert(Expression.Field(Expression.Constant(new StrongBox<object?>(value)), nameof(StrongBox<object?>.Value)), type);
 
     public static Expression StripConvert(Expression e)
     {

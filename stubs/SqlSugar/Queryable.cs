@@ -112,7 +112,7 @@ internal sealed class SugarQueryable<T>(SqlSugarClient client, Func<SugarContext
         var key = EntityInfo.Get(typeof(T)).Key.PropertyInfo;
         var e = Expression.Parameter(typeof(T), "e");
         var value = Convert.ChangeType(primaryKey, Nullable.GetUnderlyingType(key.PropertyType) ?? key.PropertyType);
-        return First(Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(e, key), Expression.Constant(value, key.PropertyType)), e));
+        return First(Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(e, key), QueryableOps.Parameter(value, key.PropertyType)), e));
     }
 
     public Task<T> InSingleAsync(object primaryKey) => Task.FromResult(InSingle(primaryKey));
