@@ -87,6 +87,7 @@ namespace OBTARIX.WebCore
             // SqlSugar's static setting for dynamic expression parsing is set first, before any
             // service exists that could use it.
             StaticConfig.DynamicExpressionParserType = typeof(DynamicExpressionParser);
+            // The first command-line argument is the program itself.
             var builder = WebApplication.CreateBuilder(Environment.GetCommandLineArgs()[1..]);
             this.builder = builder;
             services = builder.Services;

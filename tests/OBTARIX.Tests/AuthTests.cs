@@ -32,6 +32,21 @@ public class AuthTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Captcha_is_a_jpeg_when_the_encoder_type_says_so()
+    {
+        using var jpegHost = new HostFixture(new() { ["Captcha__EncoderType"] = "Jpeg" });
+        await jpegHost.InitializeAsync();
+        var response = await jpegHost.CreateClient().GetAsync("/api/SysAuth/Captcha?uniqueId=j1");
+        var jpeg = await response.Content.ReadAsByteArrayAsync();
+
+        Assert.Equal("image/jpeg", response.Content.Headers.ContentType!.MediaType);
+        var frame = jpeg.AsSpan().IndexOf([(byte)0xFF, (byte)0xC0]);
+        Assert.Equal((0xFF, 0xD8), (jpeg[0], jpeg[1]));
+        Assert.Equal((48, 120), (BinaryPrimitives.ReadUInt16BigEndian(jpeg.AsSpan(frame + 5)), BinaryPrimitives.ReadUInt16BigEndian(jpeg.AsSpan(frame + 7))));
+        Assert.Equal(4, jpegHost.SecurityCode("j1")!.Length);
+    }
+
+    [Fact]
     public async Task Login_refuses_a_wrong_password_or_code()
     {
         Assert.Equal(HttpStatusCode.BadRequest, (await host.LoginResponse("superadmin", "123456")).StatusCode);
