@@ -20,7 +20,8 @@ public record EnumOption(string Name, long Value, string Description);
 /// </summary>
 public static class Extensions
 {
-	private const string AccessTokenPrefix = "auth:token:";
+	/// <summary>The API's JSON settings, made once: every new options instance rebuilds its caches.</summary>
+	private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions().ApplySerializerOptions();
 
 	public static void ThrowIfNull(this object? value, string message)
 	{
@@ -73,7 +74,7 @@ public static class Extensions
 		}
 	}
 
-	public static T? ToObject<T>(this string json) => JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions().ApplySerializerOptions());
+	public static T? ToObject<T>(this string json) => JsonSerializer.Deserialize<T>(json, JsonOptions);
 
 	public static string ToJsonString(this object? value) => JsonSerializer.Serialize(value);
 
@@ -122,8 +123,8 @@ public static class Extensions
 		return text;
 	}
 
-	/// <summary>The cache key that keeps a token valid.</summary>
-	public static string CacheKey(this JwtSecurityToken token) => AccessTokenPrefix + token.RawSignature;
+	/// <summary>The cache key that keeps a token valid, the one UnifiedCacheDecorator checks.</summary>
+	public static string CacheKey(this JwtSecurityToken token) => UnifiedCacheDecorator.AccessTokenPrefix + ":" + token.RawSignature;
 
 	/// <summary>The section that the type's ConfigSectionNameAttribute names.</summary>
 	public static IConfigurationSection GetConfigSection<T>(this IConfiguration configuration) =>

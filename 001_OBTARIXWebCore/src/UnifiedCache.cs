@@ -26,7 +26,7 @@ public class UnifiedCacheDecorator : IUnifiedCache
     /// Each signed token gets its own key, "auth:token:" plus its signature segment. With Redis the
     /// instance prefix goes in front, e.g. "cache:auth:token:&lt;signature&gt;".
     /// </summary>
-    const string AccessTokenPrefix = "auth:token";
+    internal const string AccessTokenPrefix = "auth:token";
 
     public UnifiedCacheDecorator( IDistributedCache decorated )
     {

@@ -69,12 +69,14 @@ internal sealed class EntityInfo
 internal static class EntityRegistry
 {
     private static readonly object Gate = new();
-    private static HashSet<Type> types = [];
+    private static volatile HashSet<Type> types = [];
     public static int Version { get; private set; }
     public static (Type[] Types, int Version) Snapshot() { lock (Gate) return ([.. types], Version); }
 
     public static void Register(params Type[] added)
     {
+        // The published set is never changed, only replaced, so it may be read without the lock.
+        if (added.All(types.Contains)) return;
         lock (Gate)
         {
             var next = new HashSet<Type>(types);
