@@ -13,7 +13,7 @@ namespace OBTARIX.WebCore;
 /// <summary>
 /// 枚举选项
 /// </summary>
-public record EnumOption(string Name, long Value, string Description);
+public record EnumOption(string Name, int Value, string Description);
 
 /// <summary>
 /// Guards, safe conversions, hashing, tokens, configuration and JSON helpers.
@@ -84,7 +84,7 @@ public static class Extensions
 
 	public static EnumOption[] GetEnumOptions(this Type enumType) =>
 		Enum.GetValues(enumType).Cast<Enum>()
-			.Select(e => new EnumOption(e.ToString(), Convert.ToInt64(e), e.GetDescription(e.ToString())))
+			.Select(e => new EnumOption(e.ToString(), Convert.ToInt32(e), e.GetDescription(e.ToString())))
 			.ToArray();
 
 	/// <summary>Sets the object's empty string properties to null.</summary>

@@ -45,9 +45,11 @@ internal static class UnifiedDbScopeInternalExtensions
             if (dataScope.HasFlag(DataScopeEnum.DeptChild))
             {
                 var orgIds = user.Claims.GetOrgIds();
-                // CreateOrgId is nullable, so it is checked before reading Value; a row with no
-                // org stays visible to its creator.
-                db.QueryFilter.AddTableFilter<IDataScope>(t => t.CreateUserId == userId || (t.CreateOrgId != null && orgIds.Contains(t.CreateOrgId.Value)));
+                var orgid = user.Claims.GetOrgId();
+                // The OrgIds claim holds only the subordinate orgs, so the user's own org is
+                // added here. CreateOrgId is nullable, so it is checked before reading Value; a
+                // row with no org stays visible to its creator.
+                db.QueryFilter.AddTableFilter<IDataScope>(t => t.CreateUserId == userId || t.CreateOrgId == orgid || (t.CreateOrgId != null && orgIds.Contains(t.CreateOrgId.Value)));
             }
             else if (dataScope.HasFlag(DataScopeEnum.Dept))
             {

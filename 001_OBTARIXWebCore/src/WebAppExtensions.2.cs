@@ -176,7 +176,9 @@ public static class WebAppExtensions
 			}
 
 			// 构建responseGenerator委托链，最底层是控制器方法
-			var responseGenerator = next;
+			// 控制器方法执行后的上下文（含Exception和Result），各层Hook都返回它
+			ActionExecutedContext? executed = null;
+			ActionExecutionDelegate responseGenerator = async () => executed = await next();
 
 			// 从倒序高优先级的Hook开始，嵌套构建委托
 			foreach (var hook in orderedHooks.AsEnumerable().Reverse())
@@ -189,8 +191,8 @@ public static class WebAppExtensions
 					// 调用Hook的OnActionExecutionAsync，传递当前上下文和响应生成器
 					await currentHook.OnActionExecutionAsync(context, nextDelegate!);
 
-					// 返回值必须匹配ActionExecutionDelegate的返回类型
-					return new ActionExecutedContext(context, context.Filters, context.Controller);
+					// 返回值必须匹配ActionExecutionDelegate的返回类型；没有Hook调用到控制器方法时才新建
+					return executed ?? new ActionExecutedContext(context, context.Filters, context.Controller);
 				};
 			}
 

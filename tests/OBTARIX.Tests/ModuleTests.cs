@@ -107,7 +107,7 @@ public class ModuleTests(HostFixture host)
     {
         var admin = await host.Login();
         var options = (await admin.Get("/api/SysCommon/GetEnum?enumName=MenuTypeEnum"))!.AsArray();
-        Assert.Equal(("Btn", "2", "按钮"), ((string?)options[1]!["name"], (string?)options[1]!["value"], (string?)options[1]!["description"]));
+        Assert.Equal(("Btn", 2, "按钮"), ((string?)options[1]!["name"], (int)options[1]!["value"]!, (string?)options[1]!["description"]));
 
         var png = await admin.Client.GetByteArrayAsync("/api/SysCommon/GenQR?value=hello");
         var (width, height) = AuthTests.PngSize(png);

@@ -34,7 +34,7 @@ public class TenantScopeTests(HostFixture host)
     [Theory]
     [InlineData(DataScopeEnum.Self, "own")]
     [InlineData(DataScopeEnum.Dept, "admin,own")]
-    [InlineData(DataScopeEnum.DeptChild, "branch,own")]
+    [InlineData(DataScopeEnum.DeptChild, "admin,branch,own")]
     [InlineData(DataScopeEnum.All, "admin,branch,own")]
     public async Task Data_scope_and_custom_permissions_narrow_the_rows_a_user_reads(DataScopeEnum dataScope, string expected)
     {
@@ -53,7 +53,7 @@ public class TenantScopeTests(HostFixture host)
         var scopeId = long.Parse((string)scopes.Single()!["id"]!);
         Assert.Single((await admin.Get("/api/SysDataScope/List?dictValue=A"))!.AsArray());
 
-        var name = "scope_" + dataScope;
+        var name = $"scope_{dataScope}_";
         var roleId = await UserRoleMenuTests.CreateRole(admin, name, dataScope, scopeId);
         var phone = "1360000000" + (int)dataScope;
         await UserRoleMenuTests.CreateUser(admin, phone, roleId);
@@ -86,6 +86,8 @@ public class TenantScopeTests(HostFixture host)
         await admin.Post("/api/SysWhiteList/Save", new { path = "/api/SysRole/List", remark = "roles" });
         Assert.Contains("已存在", await admin.Fails(HttpMethod.Post, "/api/SysWhiteList/Save", new { path = "/api/SysRole/List" }));
         var id = (string)(await admin.Rows("/api/SysWhiteList/Page?keyword=roles")).Single()!["id"]!;
+        await admin.Post("/api/SysWhiteList/Save", new { id, path = "/api/SysRole/List", remark = "role list" });
+        Assert.Single(await admin.Rows("/api/SysWhiteList/Page?keyword=role list"));
         Assert.NotEmpty((await anonymous.Get("/api/SysRole/List"))!.AsArray());
 
         await admin.Put($"/api/SysWhiteList/Status?id={id}&status=false");

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
 using OBTARIX.WebSystem;
 using OBTARIX.WebSystem.Attributes;
 using SqlSugar;
@@ -51,4 +52,11 @@ public class TestAppController : GeneralController
 
     [HttpGet, SafetyBehavior, OperationLog("signed")]
     public string Signed() => "ok";
+}
+
+/// <summary>A host app's own action hook, run inside OperationLogFilter (Order 1).</summary>
+[DependencyInjection(AsType = typeof(IActionFilterHook), Order = 2)]
+public class TestActionHook : IActionFilterHook
+{
+    public Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next) => next();
 }

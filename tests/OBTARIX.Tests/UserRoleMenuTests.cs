@@ -53,6 +53,8 @@ public class UserRoleMenuTests(HostFixture host)
         Assert.Empty(await admin.Rows($"/api/SysUser/Page?phone={phone}"));
         var stored = host.Scoped(s => s.GetRequiredService<ISqlSugarClient>().Queryable<SysUser>().ClearFilter().InSingle(long.Parse(id)));
         Assert.NotNull(stored.DeleteTime);
+        // Its identity still holds the phone, so it is not given out again.
+        Assert.Contains("Duplicate", await admin.Fails(HttpMethod.Post, "/api/SysUser/Save", new { name = "again", phone, roleIds = new[] { AdminRole } }));
     }
 
     [Fact]

@@ -94,7 +94,7 @@ namespace OBTARIX.WebSystem.Controllers
                 if (!string.IsNullOrEmpty(phone)) 
                 {
                     //手机号码重复
-                    if (await DuplicatePhone(phone)) throw new Exception($"Duplicate {phone}");
+                    if (await GeneralControllerExtensions.DuplicatePhone(this, phone)) throw new Exception($"Duplicate {phone}");
                 }
 
                 var salt = Extensions.RandomString(12);

@@ -54,9 +54,9 @@ public class SysWhiteListController : GeneralController<SysWhiteList, SysWhiteLi
     public override async Task Save(SysWhiteList model)
     {
         if (CurrentSuper == false) { throw new Exception("仅允许超级管理员操作"); }
-        // A row with the same Path counts whatever its status, and the flag reaches
-        // ThrowIfCondition before base.Save runs.
-        var existsFlag = await Db.Queryable<SysWhiteList>().AnyAsync(o => o.Path == model.Path);
+        // Another row with the same Path counts whatever its status, and the flag reaches
+        // ThrowIfCondition before base.Save runs; the row being saved is left out.
+        var existsFlag = await Db.Queryable<SysWhiteList>().AnyAsync(o => o.Path == model.Path && o.Id != model.Id);
         existsFlag.ThrowIfCondition(true, $"{model.Path}已存在创建失败");
         await base.Save(model);
         // Reset runs only once the base write has returned.
