@@ -237,8 +237,6 @@ public class QueryFilterProvider
     /// <summary>A filter written as a Dynamic LINQ lambda such as "it => it.Name == \"A\"".</summary>
     public QueryFilterProvider AddTableFilter(Type type, string shortName, FormattableString filter)
     {
-        if (StaticConfig.DynamicExpressionParserType != typeof(DynamicExpressionParser))
-            throw new InvalidOperationException("StaticConfig.DynamicExpressionParserType must be DynamicExpressionParser");
         var text = filter.ToString().Trim();
         var arrow = text.IndexOf("=>", StringComparison.Ordinal);
         if (arrow >= 0 && text[..arrow].Trim() == shortName) text = text[(arrow + 2)..];

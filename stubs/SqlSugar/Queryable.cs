@@ -1,12 +1,14 @@
 /*
  * Replacement of SqlSugar (not served here): the query builder the project calls. Conditions,
  * order and projection become an EF Core LINQ query run on SQLite; the client's filters join in at
- * run time unless cleared; navigation members inside conditions become subqueries; Includes loads
+ * run time unless cleared; navigation members inside conditions become subqueries and string
+ * Contains becomes LIKE, which SQLite matches regardless of ASCII case; Includes loads
  * related rows with further queries; ToTree builds the tree from the rows read.
  */
 using System.Collections;
 using System.Linq.Expressions;
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 
 namespace SqlSugar;
 
@@ -207,10 +209,23 @@ internal sealed class SugarQueryable<T>(SqlSugarClient client, Func<SugarContext
 
 /// <summary>
 /// Turns a one-to-one navigation member inside a condition, such as t.Role.Status, into a
-/// subquery on the related table keyed by the entity's own key property.
+/// subquery on the related table keyed by the entity's own key property, and s.Contains(x) on
+/// strings into s LIKE '%' || x || '%', as SqlSugar writes it.
 /// </summary>
 internal sealed class NavRewriter(SugarContext ctx) : ExpressionVisitor
 {
+    private static readonly MethodInfo Contains = typeof(string).GetMethod(nameof(string.Contains), [typeof(string)])!;
+    private static readonly MethodInfo Concat = typeof(string).GetMethod(nameof(string.Concat), [typeof(string), typeof(string)])!;
+    private static readonly MethodInfo Like = typeof(DbFunctionsExtensions).GetMethod(nameof(DbFunctionsExtensions.Like), [typeof(DbFunctions), typeof(string), typeof(string)])!;
+
+    protected override Expression VisitMethodCall(MethodCallExpression node)
+    {
+        if (node.Method != Contains) return base.VisitMethodCall(node);
+        var percent = Expression.Constant("%");
+        var pattern = Expression.Add(Expression.Add(percent, Visit(node.Arguments[0]), Concat), percent, Concat);
+        return Expression.Call(Like, Expression.Constant(EF.Functions), Visit(node.Object!), pattern);
+    }
+
     protected override Expression VisitMember(MemberExpression node)
     {
         if (node.Expression is MemberExpression { Member: PropertyInfo navProp } inner &&

@@ -87,7 +87,7 @@ public class Navigate : Attribute
 
 public static class StaticConfig
 {
-    /// <summary>The Dynamic LINQ parser that string filters are parsed with.</summary>
+    /// <summary>Set by the host; string filters are parsed with Dynamic LINQ's DynamicExpressionParser.</summary>
     public static Type? DynamicExpressionParserType { get; set; }
 }
 

@@ -11,21 +11,21 @@ public class OrgDictConfigTests(HostFixture host)
     public async Task An_org_is_inserted_then_updated_and_a_system_org_is_kept()
     {
         var admin = await host.Login();
-        await admin.Post("/api/SysOrg/Save", new { name = "Branch", parentId = UserRoleMenuTests.DefaultOrg, code = "B1" });
-        var org = (await admin.Rows("/api/SysOrg/Page?keyword=Branch")).Single()!;
+        await admin.Post("/api/SysOrg/Save", new { name = "Sales", parentId = UserRoleMenuTests.DefaultOrg, code = "B1" });
+        var org = (await admin.Rows("/api/SysOrg/Page?keyword=Sales")).Single()!;
         Assert.Equal("1300000000001", (string?)org["tenantId"]);
 
-        await admin.Post("/api/SysOrg/Save", new { id = (string)org["id"]!, name = "Branch 2", parentId = UserRoleMenuTests.DefaultOrg, code = "B2" });
+        await admin.Post("/api/SysOrg/Save", new { id = (string)org["id"]!, name = "Sales 2", parentId = UserRoleMenuTests.DefaultOrg, code = "B2" });
         var tree = (await admin.Get("/api/SysOrg/Tree"))!.AsArray();
         var root = tree.Single(o => (string?)o!["id"] == UserRoleMenuTests.DefaultOrg)!;
         var child = root["children"]!.AsArray().Single(o => (string?)o!["id"] == (string?)org["id"])!;
-        Assert.Equal(("Branch 2", "B2", "1300000000001"), ((string?)child["name"], (string?)child["code"], (string?)child["tenantId"]));
+        Assert.Equal(("Sales 2", "B2", "1300000000001"), ((string?)child["name"], (string?)child["code"], (string?)child["tenantId"]));
 
         var system = new SysOrg { Name = "System org", SysFlag = true };
         await host.Scoped(s => s.GetRequiredService<ISqlSugarClient>().Insertable(system).ExecuteCommandAsync());
         Assert.Contains("默认对象不允许删除", await admin.Fails(HttpMethod.Delete, $"/api/SysOrg/Delete?id={system.Id}"));
         await admin.Delete($"/api/SysOrg/Delete?id={org["id"]}");
-        Assert.Empty(await admin.Rows("/api/SysOrg/Page?keyword=Branch"));
+        Assert.Empty(await admin.Rows("/api/SysOrg/Page?keyword=Sales"));
     }
 
     [Fact]

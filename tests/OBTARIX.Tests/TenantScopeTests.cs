@@ -12,7 +12,8 @@ public class TenantScopeTests(HostFixture host)
     {
         var admin = await host.Login();
         await admin.Post("/api/SysTenant/Add", new { name = "Acme", phone = "13700000001", remark = "acme" });
-        var tenant = (await admin.Rows("/api/SysTenant/Page?keyword=Acme")).Single()!;
+        // Keywords match regardless of case.
+        var tenant = (await admin.Rows("/api/SysTenant/Page?keyword=ACME")).Single()!;
         Assert.Equal("租户-Acme", (string?)tenant["user"]!["name"]);
 
         var tenantAdmin = await host.Login("13700000001");
@@ -53,7 +54,7 @@ public class TenantScopeTests(HostFixture host)
         var scopeId = long.Parse((string)scopes.Single()!["id"]!);
         Assert.Single((await admin.Get("/api/SysDataScope/List?dictValue=A"))!.AsArray());
 
-        var name = $"scope_{dataScope}_";
+        var name = $"scope-{dataScope}-";
         var roleId = await UserRoleMenuTests.CreateRole(admin, name, dataScope, scopeId);
         var phone = "1360000000" + (int)dataScope;
         await UserRoleMenuTests.CreateUser(admin, phone, roleId);
