@@ -63,6 +63,16 @@ public class STAFactoryTests
     }
 
     [Fact]
+    public async Task A_failed_start_completes_the_reader_with_its_error()
+    {
+        using var channel = STAFactory.Create(Config("Missing.Server"));
+
+        var completion = channel.DataReader.Completion;
+        Assert.Same(completion, await Task.WhenAny(completion, Task.Delay(5000)));
+        Assert.True(completion.IsFaulted);
+    }
+
+    [Fact]
     public async Task Dispose_completes_the_reader()
     {
         var device = OPCDevice.Register(nameof(Dispose_completes_the_reader));

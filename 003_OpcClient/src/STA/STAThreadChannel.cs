@@ -1,7 +1,8 @@
 /*
  * Owns the bounded data channel and a background STA thread that creates an OPCClient, calls
  * Initialize, then keeps the client alive until disposal. Consumers read from DataReader; Dispose
- * clears the running flag, waits for the thread, then completes the writer.
+ * clears the running flag, waits for the thread, then completes the writer. A client that fails to
+ * start completes the writer with its error.
  */
 using Microsoft.Win32;
 using Opc.Client.Config;
@@ -84,9 +85,11 @@ namespace Opc.Client.STA
                 }
                 
             }
-            catch (Exception )
+            catch (Exception e)
             {
-                // ignore
+                // A failed start ends the thread: readers see the error instead of waiting.
+                _isRunning = false;
+                _channel.Writer.TryComplete(e);
             }
         }
     }
