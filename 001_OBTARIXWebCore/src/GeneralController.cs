@@ -128,7 +128,7 @@ public abstract class GeneralController<TEntity, TQueryModel> : GeneralControlle
     }
 
     /// <summary>
-    /// 处理树形结构中的节点及其直接子节点
+    /// 处理树形结构中的节点及其所有子孙节点
     /// </summary>
     /// <param name="treeNode">当前处理的树结构</param>
     private void ProcessTreeNode(ITree<TEntity> treeNode)
@@ -136,7 +136,7 @@ public abstract class GeneralController<TEntity, TQueryModel> : GeneralControlle
         ProcessEntityBeforeReturn((treeNode as TEntity)!);
         if (treeNode.Children != null && treeNode.Children.Count > 0)
         {
-            treeNode.Children.ForEach(ProcessEntityBeforeReturn);
+            treeNode.Children.ForEach(child => ProcessTreeNode((child as ITree<TEntity>)!));
         }
     }
 }

@@ -51,7 +51,8 @@ namespace OBTARIX.WebCore
                    }
 
                    // An ApiKey scheme sends the typed value unchanged in the Authorization header,
-                   // so the user must type the Bearer prefix as well.
+                   // so the user must type the Bearer prefix as well. The requirement below makes
+                   // the UI attach it to every call.
                    OpenApiSecurityScheme securityScheme = new OpenApiSecurityScheme()
                    {
                        Description = "请输入带有Bearer的Token，形如 “Bearer {Token}” ",
@@ -60,6 +61,7 @@ namespace OBTARIX.WebCore
                        In = ParameterLocation.Header
                    };
                    setup.AddSecurityDefinition("OAuth2", securityScheme);
+                   setup.AddSecurityRequirement(document => new OpenApiSecurityRequirement { [new OpenApiSecuritySchemeReference("OAuth2", document)] = [] });
                    setup.SupportNonNullableReferenceTypes();
                    setup.SchemaFilter<EnumSchemaFilter>();
                    setup.SchemaFilter<LongToStringSchemaFilter>();

@@ -79,14 +79,21 @@ namespace OBTARIX.WebCore
                     var state = x.Services.GetRequiredService<IAppInitializationState>();
                     // Migration is queued for after the host reports it has started and runs on a
                     // thread-pool thread. MarkDatabaseInitialized is reached only if InitDb
-                    // returns without throwing.
+                    // returns without throwing; a failure is logged and the host keeps running.
                     x.Lifetime.ApplicationStarted.Register(async () =>
                     {
-                        await Task.Run(() =>
+                        try
                         {
-                            config.InitDb(logger);
-                            state.MarkDatabaseInitialized();
-                        });
+                            await Task.Run(() =>
+                            {
+                                config.InitDb(logger);
+                                state.MarkDatabaseInitialized();
+                            });
+                        }
+                        catch (Exception e)
+                        {
+                            logger.LogError(e, "初始化数据库和种子数据失败");
+                        }
                     });
                 });
             }

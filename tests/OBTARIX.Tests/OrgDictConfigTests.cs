@@ -55,6 +55,13 @@ public class OrgDictConfigTests(HostFixture host)
         Assert.Equal("green", (string?)details["items"]!.AsArray().Single(i => (string?)i!["dictLabel"] == "blue")!["children"]![0]!["dictLabel"]);
         Assert.Equal(2, (await admin.Get($"/api/SysDictItem/Tree?dictId={dictId}"))!.AsArray().Count);
 
+        // red moves up to the second place and under green, with no dictionary id in its form.
+        await admin.Post($"/api/SysDict/UpdateDictItem?id={dictId}", new { id = Id("red"), parentId = Id("green"), dictLabel = "red", dictValue = "red", dictSort = 2, color = "" });
+        Assert.Equal(["green", "red", "blue"], await Labels());
+        // Every level of the tree is processed before it is returned, so an empty colour is null.
+        var grandchild = (await admin.Get($"/api/SysDictItem/Tree?dictId={dictId}"))![0]!["children"]![0]!["children"]![0]!;
+        Assert.Equal(("red", null), ((string?)grandchild["dictLabel"], (string?)grandchild["color"]));
+
         await admin.Put($"/api/SysDictItem/Status?id={Id("red")}&status=false");
         var published = (await host.Anonymous().Get("/api/SysDict/DictItems"))!.AsArray().Where(i => (string?)i!["dictType"] == "colour").ToList();
         Assert.Equal("blue", (string?)published.Single()!["dictLabel"]);

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+
 namespace OBTARIX.Tests;
 
 [Collection("host")]
@@ -19,5 +21,24 @@ public class StartTests(HostFixture host)
     {
         var json = await host.Anonymous().Get($"/swagger/{doc}/swagger.json");
         Assert.NotNull(json!["paths"]);
+        // The docs UI sends the entered token with every call.
+        Assert.NotNull(json["security"]![0]!["OAuth2"]);
+    }
+
+    [Fact]
+    public async Task A_failed_migration_is_logged_and_the_host_keeps_serving()
+    {
+        using var broken = new HostFixture();
+        // The database file's folder is a file, so the migration throws once the host has started.
+        const string key = "Db__ConnectionStrings__Sqlite";
+        var file = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable(key, $"DataSource={Path.Combine(file, "x.db")}");
+        try { broken.CreateClient(); }
+        finally { Environment.SetEnvironmentVariable(key, null); }
+        await Task.Delay(1000);
+
+        Assert.False(broken.Services.GetRequiredService<IAppInitializationState>().IsDatabaseInitialized);
+        Assert.NotNull((await broken.Anonymous().Get("/swagger/v1/swagger.json"))!["paths"]);
+        File.Delete(file);
     }
 }

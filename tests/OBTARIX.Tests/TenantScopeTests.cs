@@ -25,7 +25,8 @@ public class TenantScopeTests(HostFixture host)
 
         var id = (string)tenant["id"]!;
         await admin.Post("/api/SysTenant/Save", new { id, phone = "13700000001", remark = "changed", status = true });
-        Assert.Equal("changed", (string?)(await admin.Rows("/api/SysTenant/Page?keyword=changed")).Single()!["remark"]);
+        var saved = (await admin.Rows("/api/SysTenant/Page?keyword=changed")).Single()!;
+        Assert.Equal(("changed", "租户-Acme"), ((string?)saved["remark"], (string?)saved["user"]?["name"]));
         await admin.Put($"/api/SysTenant/Status?id={id}&status=false");
         Assert.Single(await admin.Rows("/api/SysTenant/Page?status=false"));
         await admin.Delete($"/api/SysTenant/SafeDelete?id={id}");
@@ -68,13 +69,13 @@ public class TenantScopeTests(HostFixture host)
     }
 
     [Fact]
-    public async Task A_data_scope_is_soft_deleted_but_still_listed()
+    public async Task A_soft_deleted_data_scope_is_no_longer_listed()
     {
         var admin = await host.Login();
         await admin.Post("/api/SysDataScope/Save", new { name = "Temp", dictType = "temp", dictValue = "x" });
         var id = (string)(await admin.Rows("/api/SysDataScope/Page?dictType=temp")).Single()!["id"]!;
         await admin.Delete($"/api/SysDataScope/SafeDelete?id={id}");
-        Assert.Single(await admin.Rows("/api/SysDataScope/Page?dictType=temp"));
+        Assert.Empty(await admin.Rows("/api/SysDataScope/Page?dictType=temp"));
     }
 
     [Fact]

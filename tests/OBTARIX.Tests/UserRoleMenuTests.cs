@@ -58,17 +58,17 @@ public class UserRoleMenuTests(HostFixture host)
     }
 
     [Fact]
-    public async Task A_user_changes_and_resets_its_password()
+    public async Task A_user_changes_its_password_and_an_admin_resets_it()
     {
         var admin = await host.Login();
-        await CreateUser(admin, "13900000002");
+        var id = await CreateUser(admin, "13900000002");
         var user = await host.Login("13900000002");
         var newPassword = Extensions.GetMD5("654321");
 
         await user.Fails(HttpMethod.Post, "/api/SysUser/ChangePassword", new { oldPassword = newPassword, newPassword });
         await user.Post("/api/SysUser/ChangePassword", new { oldPassword = HostFixture.AdminPassword, newPassword });
         await host.Login("13900000002", newPassword);
-        await user.Post("/api/SysUser/ResetPassword", new { oldPassword = newPassword, newPassword = HostFixture.AdminPassword });
+        await admin.Post($"/api/SysUser/ResetPassword?userId={id}");
         await host.Login("13900000002");
     }
 

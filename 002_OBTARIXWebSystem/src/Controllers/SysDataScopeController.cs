@@ -33,13 +33,11 @@ public class SysDataScopeController : GeneralController<SysDataScope, SysDataSco
     protected override ISugarQueryable<SysDataScope> ApplyQueryConditions(ISugarQueryable<SysDataScope> queryable, SysDataScopeQueryModel model)
     {
         // Each WhereIF applies only when its field is non-empty, so an empty query model returns
-        // every scope. ClearFilter removes SqlSugar's ISafeDeleted query filter for this query, so
-        // records that filter would hide are listed too.
+        // every scope that is not soft-deleted.
         return queryable
             .WhereIF(!string.IsNullOrEmpty(model.Keyword), t => t.Name.Contains(model.Keyword) || t.Remark.Contains(model.Keyword))
             .WhereIF(!string.IsNullOrEmpty(model.DictType), t => t.DictType == model.DictType)
             .WhereIF(!string.IsNullOrEmpty(model.DictValue), t => t.DictValue == model.DictValue)
-            .ClearFilter<ISafeDeleted>()
             .OrderByDescending(t => t.CreateTime);
     }
 

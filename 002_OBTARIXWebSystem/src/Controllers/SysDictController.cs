@@ -151,17 +151,17 @@ public class SysDictController : GeneralController<SysDict, SysDictQueryModel>
 
         //查询出所有兄弟列表
         var items = Db.Queryable<SysDictItem>().Where(o => (o.DictId == dict.Id && o.Id != info.Id)).OrderBy(o => o.DictSort).ToList();
-        // The edited item joins its siblings still carrying the DictSort from the form, which acts
-        // as its requested position.
-        items.Add(info);
+        // The edited item stays in the dictionary and goes in among its siblings at the position
+        // its DictSort from the form asks for (1 is first, past the end is last).
+        info.DictId = dict.Id;
+        items.Insert(Math.Clamp(info.DictSort - 1, 0, items.Count), info);
 
         //重排兄弟类别顺序
-        var list = items.OrderBy(o => o.DictSort).Select((o, i) => { o.DictSort = i + 1; return o; }).ToList();
+        var list = items.Select((o, i) => { o.DictSort = i + 1; return o; }).ToList();
 
-        // Before saving, the list is renumbered by requested position. OrderBy is stable and the
-        // edited item was appended last, so on a tie it lands after the existing item: siblings 1,
-        // 2, 3 with a requested 2 give the order 1, 2, edited, 3, saved as 1 to 4. Every row is
-        // written, including the edited item exactly as sent.
+        // Before saving, the list is renumbered in that order: siblings 1, 2, 3 with a requested 2
+        // give the order 1, edited, 2, 3, saved as 1 to 4. Every row is written, including the
+        // edited item as sent.
         await Db.Updateable(list).ExecuteCommandAsync();
     }
 

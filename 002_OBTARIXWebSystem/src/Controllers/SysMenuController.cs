@@ -46,6 +46,7 @@ public class SysMenuController : GeneralController<SysMenu, SysMenuQueryModel>
     {
         //根据主键获取菜单
         var item = await this.Db.Queryable<SysMenu>().InSingleAsync(id);
+        item.ThrowIfNull("菜单不存在");
 
         //菜单信息修改
         item.SysFlag = sysFlag;

@@ -109,6 +109,7 @@ namespace OBTARIX.WebSystem.Controllers
             catch
             {
                 await Db.Ado.RollbackTranAsync();
+                throw;
             }
         }
         /// <summary>
@@ -120,7 +121,10 @@ namespace OBTARIX.WebSystem.Controllers
         public async Task Save(SaveTenantInfo info)
         {
             var model = info.Adapt<SysTenant>();
-            await Db.Storageable(model).ExecuteCommandAsync();
+            // SaveTenantInfo has no UserId, so an update keeps the tenant's admin user.
+            var storage = Db.Storageable(model).ToStorage();
+            await storage.AsInsertable.ExecuteCommandAsync();
+            await storage.AsUpdateable.IgnoreColumns(it => new { it.UserId }).ExecuteCommandAsync();
         }
         /// <summary>
         /// 修改租户状态

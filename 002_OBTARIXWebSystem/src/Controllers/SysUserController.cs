@@ -118,7 +118,7 @@ namespace OBTARIX.WebSystem.Controllers
                     RoleId = roleId
                 }).ToList();
 
-                await Db.Deleteable<SysUserRole>(t => t.UserId == entity.Id).ExecuteCommandAsync();
+                await Db.Deleteable<SysUserRole>(t => t.UserId == userEntity.Id).ExecuteCommandAsync();
                 await Db.Insertable(roles).ExecuteCommandAsync();
             }
             
@@ -251,21 +251,24 @@ namespace OBTARIX.WebSystem.Controllers
 
             await Db.Updateable(identity).ExecuteCommandAsync();
         }
+        /// <summary>
+        /// 重置指定用户的密码为默认密码
+        /// </summary>
+        /// <param name="userId"></param>
+        /// <returns></returns>
         [HttpPost]
-        public async Task ResetPassword(ChangePasswordInfo info)
+        public async Task ResetPassword([FromQuery] long userId)
         {
 
             var identity = await Db.Queryable<SysIdentity>()
                 .Includes(o => o.User)
-                .FirstAsync(o => o.Identifier == CurrentIdentifier);
+                .FirstAsync(o => o.UserId == userId);
 
             if (identity == null) throw new Exception("Identity 不存在");
 
             var user = identity.User;
 
-            if (identity.Credential != info.OldPassword.Salt(identity.Salt))
-                throw new Exception("旧密码错误");
-            identity.Credential = info.NewPassword.Salt(identity.Salt);
+            identity.Credential = Extensions.GetMD5(await this.GetConfigAsync("sys_password")).Salt(identity.Salt);
 
             await Db.Updateable(identity).ExecuteCommandAsync();
         }

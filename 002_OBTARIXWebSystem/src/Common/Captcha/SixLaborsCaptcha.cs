@@ -64,7 +64,8 @@ namespace OBTARIX.WebSystem.Common.Captcha
 
             float yM = 0f;
 
-            Random random = new Random();
+            // Shared is safe to use from the parallel loops below.
+            Random random = Random.Shared;
             byte drawPointX = (byte)random.Next(5, 10);
 
             imgText.Mutate(ctx => ctx.BackgroundColor(Color.Transparent));
@@ -98,7 +99,7 @@ namespace OBTARIX.WebSystem.Common.Captcha
 
             // The background is the measured text width plus 15 pixels, e.g. text 80 pixels wide
             // gives 95, before the final resize.
-            Image<Rgba32> img = new Image<Rgba32>(textLeng + 10 + 5, options.Height);
+            using Image<Rgba32> img = new Image<Rgba32>(textLeng + 10 + 5, options.Height);
 
             img.Mutate(ctx => ctx.BackgroundColor(options.BackgroundColor[random.Next(0, options.BackgroundColor.Length)]));
 
@@ -116,7 +117,8 @@ namespace OBTARIX.WebSystem.Common.Captcha
                 var color = options.DrawLinesColor[random.Next(0, options.DrawLinesColor.Length)];
                 var thickness = GenerateNextFloat(options.MinLineThickness, options.MaxLineThickness);
 
-                img.Mutate(ctx => ctx.DrawLine(color,
+                // One drawing on the image at a time.
+                lock (img) img.Mutate(ctx => ctx.DrawLine(color,
                                                 thickness,
                                                 [new PointF(x0, y0), new PointF(x1, y1)]));
             });
@@ -135,7 +137,7 @@ namespace OBTARIX.WebSystem.Common.Captcha
 
                 // Both ends of the line are the same point, so it leaves a dot 0.5 to 1.5 pixels
                 // thick.
-                img.Mutate(ctx => ctx.DrawLine(color,
+                lock (img) img.Mutate(ctx => ctx.DrawLine(color,
                                                 GenerateNextFloat(0.5, 1.5),
                                                 [new Vector2(x0, y0), new Vector2(x0, y0)]));
             });
