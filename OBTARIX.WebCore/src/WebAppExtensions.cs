@@ -1,200 +1,247 @@
-/*
- * Builds and runs the web host. The WebApp constructor creates the builder and registers
- * infrastructure services. It then scans application assemblies for classes marked with
- * DependencyInjectionAttribute. Extensions add steps to Pipelines, which Run invokes in order
- * after building the app and adding static file handling. Utils finds types by reflection across
- * the assemblies loaded at call time, including entities and their seed data classes.
- */
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Cors.Infrastructure;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
 using System.Reflection;
+using System.Text;
 
-namespace OBTARIX.WebCore
+namespace OBTARIX.WebCore;
+
+public static class WebAppExtensions
 {
-    public static class Utils
-    {
-        public static IEnumerable<Type> GetTypesFromLoadedAssemblies()
-        {
-            // Only assemblies already loaded are searched; an assembly whose types fail to load
-            // contributes no types rather than a partial list.
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly =>
-                {
-                    try
-                    {
-                        return assembly.GetTypes();
-                    }
-                    catch (ReflectionTypeLoadException)
-                    {
-                        return Array.Empty<Type>();
-                    }
-                });
-        }
-        internal static List<Type> GetEntityTypes()
-        {
-            List<Type> types = new List<Type>();
-            foreach (var assemName in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                var entityType = typeof(IEntity);
-                var list = assemName.GetTypes().Where(p => p.IsPublic && p.IsClass && p.IsAssignableTo(entityType) && !p.IsAbstract).ToList();
-                types.AddRange(list);
-            }
+	public static WebApp AddControllers(this WebApp app, params Assembly[] parts) =>
+		app.AddControllers(new Action<MvcOptions>(opt => { }), parts);
 
-            return types;
-        }
-        /// <summary>
-        /// 获取实现IEntitySeedData接口的类型
-        /// </summary>
-        /// <returns></returns>
-        internal static Type[] GetEntitySeedDataTypes()
-        {
-            List<Type> types = new List<Type>();
-            foreach (var assemName in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                var entityType = typeof(IEntitySeedData<>);
-                // Matches any closed form of the open generic, so a class implementing
-                // IEntitySeedData<User> is found; abstract and non-public classes are skipped.
-                var list = assemName.GetTypes().Where(p => p.IsPublic && p.IsClass && p.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == entityType) && !p.IsAbstract).ToList();
-                types.AddRange(list);
-            }
+	public static WebApp AddControllers(this WebApp app, Action<MvcOptions> setupAction, params Assembly[] parts)
+	{
+		var builder = app.Services.AddControllers(new Action<MvcOptions>(opt =>
+		{
+			opt.Filters.Add<CustomerExceptionFilter>();
+			opt.Filters.Add<CustomerActionFilter>();
+			setupAction(opt);
+		}));
+		builder.AddJsonOptions(x => x.JsonSerializerOptions.ApplySerializerOptions());
+		builder.AddApplicationPart(typeof(GeneralController).Assembly);
+		foreach (var i in parts) builder.AddApplicationPart(i);
+		builder.AddControllersAsServices();
 
-            return types.ToArray();
-        }
-    }
+		app.Pipelines.Add(new Action<WebApplication, IConfiguration>((x, c) =>
+		{
+			x.UseRouting();
+			x.MapControllers();
+		}));
+		return app;
+	}
 
+	public static WebApp AddCors(this WebApp app, Action<CorsOptions>? setupAction = null)
+	{
+		if (setupAction == null)
+			app.Services.AddCors(setup => setup.AddDefaultPolicy(x => x.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+		else
+			app.Services.AddCors(setupAction);
 
-    /// <summary>
-    /// API实现框架
-    /// </summary>
-    public class WebApp
-    {
-        private readonly WebApplicationBuilder builder;
-        private readonly IServiceCollection services;
-        private readonly IConfiguration configuration;
-        internal IServiceCollection Services => services;
+		app.Pipelines.Add(new Action<WebApplication, IConfiguration>((x, c) => x.UseCors()));
+		return app;
+	}
 
-        internal IConfiguration Configuration => configuration;
-        /// <summary>
-        /// Actions that receive the built application and configuration; Run invokes each once, in
-        /// the order added, so they must be added before Run.
-        /// </summary>
-        internal List<Action<WebApplication, IConfiguration>> Pipelines { get; } = new List<Action<WebApplication, IConfiguration>>();
+	public static WebApp AddAuthentication(this WebApp app)
+	{
+		var config = app.Configuration.GetConfig<JwtConfig>();
+		app.Services.AddAuthentication(i =>
+			{
+				i.DefaultScheme = JwtBearerDefaults.AuthenticationScheme;
+				i.DefaultAuthenticateScheme = JwtBearerDefaults.AuthenticationScheme;
+			})
+			.AddJwtBearer(JwtBearerDefaults.AuthenticationScheme, x =>
+			{
+				x.TokenHandlers.Clear();
+				x.TokenHandlers.Add(new JwtSecurityTokenHandler());
+				var c = config;
+				x.RequireHttpsMetadata = false;
+				x.SaveToken = true;
+				x.TokenValidationParameters = new TokenValidationParameters
+				{
+					IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(c.AccessSecret)),
+					ValidAlgorithms = [SecurityAlgorithms.HmacSha256],
+					ValidIssuer = c.Issuer,
+					ValidAudience = c.Audience,
+					ValidateIssuer = true,
+					ValidateIssuerSigningKey = true,
+					ValidateAudience = true,
+					ValidateLifetime = false
+				};
+				x.Events = new InternalJwtBearerEvents();
+			});
+		app.Pipelines.Add(new Action<WebApplication, IConfiguration>((x, c) =>
+		{
+			x.UseAuthentication();
+			x.UseAuthorization();
+		}));
+		return app;
+	}
 
-        public WebApp()
-        {
-            // SqlSugar's static setting for dynamic expression parsing is set first, before any
-            // service exists that could use it.
-            StaticConfig.DynamicExpressionParserType = typeof(DynamicExpressionParser);
-            // The first command-line argument is the program itself.
-            var builder = WebApplication.CreateBuilder(Environment.GetCommandLineArgs()[1..]);
-            this.builder = builder;
-            services = builder.Services;
-            configuration = builder.Configuration;
+	public static WebApp AddServices(this WebApp app, Action<IServiceCollection> configureServices)
+	{
+		ArgumentNullException.ThrowIfNull(configureServices);
+		configureServices(app.Services);
+		return app;
+	}
 
-            // AddInfrastructure is virtual and called from the constructor, so an override runs
-            // before any derived constructor body and cannot rely on state set there.
-            AddInfrastructure();
+	public static WebApp AddServices(this WebApp app, Action<IServiceCollection, IConfiguration> configureServices)
+	{
+		ArgumentNullException.ThrowIfNull(configureServices);
+		configureServices(app.Services, app.Configuration);
+		return app;
+	}
 
-            // Scan and register services with DependencyInjectionAttribute
-            services.Scan(scan => scan
-                .FromApplicationDependencies() // from all assembiles
-                .AddClasses(classes => classes
-                    .WithAttribute<DependencyInjectionAttribute>())
-                .UsingRegistrationStrategy(RegistrationStrategy.Append) // Add new registration policy
-                .AsSelf()
-                .As(type =>
-                {
-                    // Each marked class is registered as itself and, when AsType is set, also as
-                    // that type, so with AsType = IFoo it resolves both ways; Append adds these
-                    // even when the types are already registered.
-                    var attribute = type.GetCustomAttribute<DependencyInjectionAttribute>();
-                    Type? serviceType = attribute.AsType;
-                    if (serviceType == null)
-                    {
-                        return Array.Empty<Type>();
-                    }
-
-                    return [serviceType];
-                })
-                .WithLifetime(type => type.GetCustomAttribute<DependencyInjectionAttribute>().Lifetime));
-        }
-
-        /// <summary>
-        /// 运行
-        /// </summary>
-        public void Run()
-        {
-
-            var app = builder.Build();
-
-            // Default and static file middleware run before every Pipelines action, so files under
-            // the web root are served ahead of anything the actions add.
-            app.UseDefaultFiles();
-            app.UseStaticFiles();
-
-            foreach (var item in Pipelines)
-            {
-                item.Invoke(app, configuration);
-            }
-            // The overridable callbacks receive the built app's service provider.
-            app.Lifetime.ApplicationStarted.Register(() => ApplicationStarted(app.Services));
-            app.Lifetime.ApplicationStopping.Register(() => ApplicationStopping(app.Services));
-            app.Lifetime.ApplicationStopped.Register(() => ApplicationStopped(app.Services));
-
-            // Blocks until the host shuts down.
-            app.Run();
-        }
-        #region 基础设施
-        /// <summary>
-        /// 添加基础设施
-        /// </summary>
-        protected virtual void AddInfrastructure()
-        {
-            services.AddHttpContextAccessor();
-            services.Configure<DbConfig>(configuration.GetConfigSection<DbConfig>());
-
-            services.Configure<CacheConfig>(configuration.GetConfigSection<CacheConfig>());
-            services.Configure<JwtConfig>(configuration.GetConfigSection<JwtConfig>());
-
-            // Singletons, so one initialization state and one ID generator are shared by the whole
-            // app.
-            services.AddSingleton<IAppInitializationState, AppInitializationState>();
-            services.AddSingleton<ISnowflakeId, SnowflakeIdGenerator>();
-        }
+	/// <summary>
+	/// 配置应用的请求处理管道。
+	/// </summary>
+	/// <param name="app">WebApp 实例</param>
+	/// <param name="configurePipeline">用户自定义的管道配置委托</param>
+	/// <returns>WebApp 实例以支持链式调用</returns>
+	public static WebApp UsePipeline(this WebApp app, Action<WebApplication> configurePipeline)
+	{
+		ArgumentNullException.ThrowIfNull(configurePipeline);
 
 
+		var pipeline = new Action<WebApplication, IConfiguration>(
+			(x, c) => configurePipeline(x));
 
-        #endregion
+		app.Pipelines.Add(pipeline);
 
-        #region 应用生命周期
-        /// <summary>
-        /// 应用启动
-        /// </summary>
-        /// <param name="serviceProvider"></param>
-        protected virtual void ApplicationStarted(IServiceProvider serviceProvider)
-        {
+		return app;
+	}
 
-        }
-        /// <summary>
-        /// 应用关闭前
-        /// </summary>
-        /// <param name="serviceProvider"></param>
-        protected virtual void ApplicationStopping(IServiceProvider serviceProvider)
-        {
+	/// <summary>
+	/// 配置应用的请求处理管道，可以访问配置对象。
+	/// </summary>
+	/// <param name="app">WebApp 实例</param>
+	/// <param name="configurePipeline">用户自定义的管道配置委托，包含 IConfiguration 参数</param>
+	/// <returns>WebApp 实例以支持链式调用</returns>
+	public static WebApp UsePipeline(this WebApp app,
+		Action<WebApplication, IConfiguration> configurePipeline)
+	{
+		ArgumentNullException.ThrowIfNull(configurePipeline);
+		app.Pipelines.Add(configurePipeline);
+		return app;
+	}
 
-        }
+	internal class CustomerExceptionFilter(ILogger<CustomerExceptionFilter> logger) : IAsyncExceptionFilter, IExceptionFilter
+	{
+		public void OnException(ExceptionContext context)
+		{
+			HandleException(context);
+		}
 
-        /// <summary>
-        /// 应用关闭后
-        /// </summary>
-        /// <param name="serviceProvider"></param>
-        protected virtual void ApplicationStopped(IServiceProvider serviceProvider)
-        {
+		public Task OnExceptionAsync(ExceptionContext context)
+		{
+			HandleException(context);
+			return Task.CompletedTask;
+		}
 
-        }
+		private void HandleException(ExceptionContext context)
+		{
+			if (!context.ExceptionHandled)
+			{
+				context.Result = new BadRequestObjectResult(context.Exception.Message);
+				logger.LogError(context.Exception.Message);
+			}
 
-        #endregion
-    }
+			context.ExceptionHandled = true;
+		}
+	}
+
+	/// <summary>
+	/// 动作过滤器,自动处理DI类的前后拦截过滤，Order越小，越先执行，越后执行
+	/// </summary>
+	internal class CustomerActionFilter : IAsyncActionFilter
+	{
+		public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+		{
+			var hooks = context.HttpContext.RequestServices.GetServices<IActionFilterHook>();
+			var orderedHooks = hooks
+				.OrderBy(p => p.GetType().GetCustomAttribute<DependencyInjectionAttribute>()?.Order ?? 0)
+				.ToList();
+
+			if (hooks == null || !hooks.Any())
+			{
+				// 没有Hook，直接执行控制器方法
+				await next();
+				return;
+			}
+
+			// 构建responseGenerator委托链，最底层是控制器方法
+			// 控制器方法执行后的上下文（含Exception和Result），各层Hook都返回它
+			ActionExecutedContext? executed = null;
+			ActionExecutionDelegate responseGenerator = async () => executed = await next();
+
+			// 从倒序高优先级的Hook开始，嵌套构建委托
+			foreach (var hook in orderedHooks.AsEnumerable().Reverse())
+			{
+				var nextDelegate = responseGenerator;
+				var currentHook = hook;
+
+				responseGenerator = async () =>
+				{
+					// 调用Hook的OnActionExecutionAsync，传递当前上下文和响应生成器
+					await currentHook.OnActionExecutionAsync(context, nextDelegate!);
+
+					// 返回值必须匹配ActionExecutionDelegate的返回类型；没有Hook调用到控制器方法时才新建
+					return executed ?? new ActionExecutedContext(context, context.Filters, context.Controller);
+				};
+			}
+
+			// 执行Hook链条
+			await responseGenerator();
+		}
+	}
+
+	internal class InternalJwtBearerEvents : Microsoft.AspNetCore.Authentication.JwtBearer.JwtBearerEvents
+	{
+		public override async Task MessageReceived(MessageReceivedContext context)
+		{
+			// 🔍 检查当前端点是否需要认证
+			var endpoint = context.HttpContext.GetEndpoint();
+			var hasAuthorize = endpoint?.Metadata.GetMetadata<IAuthorizeData>();
+
+			// 💡 只有需要认证的端点才调用hooks
+			if (hasAuthorize != null)
+			{
+				var service = context.HttpContext.RequestServices;
+				var hooks = service.GetServices<IMessageReceivedContextHook>();
+				var orderedHooks = hooks
+					.OrderBy(p => p.GetType().GetCustomAttribute<DependencyInjectionAttribute>()?.Order ?? 0)
+					.ToList();
+
+				foreach (var i in orderedHooks)
+				{
+					await i.OnMessageReceivedAsync(context);
+				}
+			}
+
+			await base.MessageReceived(context);
+		}
+
+
+		public override async Task TokenValidated(TokenValidatedContext context)
+		{
+			var token = context.SecurityToken as JwtSecurityToken;
+			if (token == null)
+			{
+				context.Fail("Invalid JWT token");
+				return;
+			}
+
+			var cache = context.HttpContext.RequestServices.GetRequiredService<IUnifiedCache>();
+			if (!cache.AccessTokenExists(token)) context.Fail("Token已失效");
+
+
+			await base.TokenValidated(context);
+		}
+	}
 }
