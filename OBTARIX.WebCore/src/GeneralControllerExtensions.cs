@@ -93,7 +93,7 @@ public static class GeneralControllerExtensions
     /// <returns>用户ID</returns>
     public static long? GetUserId(this IEnumerable<Claim> claims)
     {
-        if (long.TryParse(claims.GetClaimsValue("Id"), out var claimValue))
+        if (long.TryParse(claims.GetClaimsValue(ClaimsConstant.UserId), out var claimValue))
         {
             return claimValue;
         }
@@ -107,7 +107,7 @@ public static class GeneralControllerExtensions
     /// <returns>用户名</returns>
     public static string GetUserName(this IEnumerable<Claim> claims)
     {
-        return claims.GetClaimsValue("Name");
+        return claims.GetClaimsValue(ClaimsConstant.UserName);
     }
 
     /// <summary>
@@ -117,7 +117,7 @@ public static class GeneralControllerExtensions
     /// <returns>角色名</returns>
     public static string GetRoleName(this IEnumerable<Claim> claims)
     {
-        return claims.GetClaimsValue("Role");
+        return claims.GetClaimsValue(ClaimsConstant.RoleName);
     }
 
     /// <summary>
@@ -127,7 +127,7 @@ public static class GeneralControllerExtensions
     /// <returns>标识唯一ID</returns>
     public static string GetIdentifier(this IEnumerable<Claim> claims)
     {
-        return claims.GetClaimsValue("Identifier");
+        return claims.GetClaimsValue(ClaimsConstant.Identifier);
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public static class GeneralControllerExtensions
     /// <returns>租户ID</returns>
     public static long? GetTenantId(this IEnumerable<Claim> claims)
     {
-        if (long.TryParse(claims.GetClaimsValue("TenantId"), out var claimValue))
+        if (long.TryParse(claims.GetClaimsValue(ClaimsConstant.TenantId), out var claimValue))
         {
             return claimValue;
         }
@@ -151,7 +151,7 @@ public static class GeneralControllerExtensions
     /// <returns>组织ID</returns>
     public static long? GetOrgId(this IEnumerable<Claim> claims)
     {
-        if (long.TryParse(claims.GetClaimsValue("OrgId"), out var claimValue))
+        if (long.TryParse(claims.GetClaimsValue(ClaimsConstant.OrgId), out var claimValue))
         {
             return claimValue;
         }
@@ -165,7 +165,7 @@ public static class GeneralControllerExtensions
     /// <returns>数据范围权限枚举</returns>
     public static DataScopeEnum GetDataScope(this IEnumerable<Claim> claims)
     {
-        if (int.TryParse(claims.GetClaimsValue("DataScope"), out var claimValue))
+        if (int.TryParse(claims.GetClaimsValue(ClaimsConstant.DataScope), out var claimValue))
         {
             return (DataScopeEnum)claimValue;
         }
@@ -180,7 +180,7 @@ public static class GeneralControllerExtensions
     public static List<long> GetOrgIds(this IEnumerable<Claim> claims)
     {
         List<long> ids = [];
-        foreach (var id in claims.GetClaimsValue("OrgIds").ToSafeString("").Split(",", StringSplitOptions.RemoveEmptyEntries))
+        foreach (var id in claims.GetClaimsValue(ClaimsConstant.OrgIds).ToSafeString("").Split(",", StringSplitOptions.RemoveEmptyEntries))
         {
             ids.Add(id.ToSafeLong(0L));
         }
@@ -194,7 +194,7 @@ public static class GeneralControllerExtensions
     /// <returns>自定义权限集合</returns>
     public static Dictionary<string, string[]> GetCustomPermissions(this IEnumerable<Claim> claims)
     {
-        return claims.GetClaimsValue("CustomPermissions")
+        return claims.GetClaimsValue(ClaimsConstant.CustomPermissions)
             .ToSafeObject<Dictionary<string, string[]>>(new Dictionary<string, string[]>());
     }
     /// <summary>
@@ -204,7 +204,7 @@ public static class GeneralControllerExtensions
     /// <returns>组织名</returns>
     public static string GetOrgName(this IEnumerable<Claim> claims)
     {
-        return claims.GetClaimsValue("OrgName");
+        return claims.GetClaimsValue(ClaimsConstant.OrgName);
     }
     /// <summary>
     /// 是否为超管
@@ -213,7 +213,7 @@ public static class GeneralControllerExtensions
     /// <returns>是否为超管</returns>
     public static bool GetSuper(this IEnumerable<Claim> claims)
     {
-        if (bool.TryParse(claims.GetClaimsValue("Super"), out bool claimValue))
+        if (bool.TryParse(claims.GetClaimsValue(ClaimsConstant.Super), out bool claimValue))
         {
             return claimValue;
         }

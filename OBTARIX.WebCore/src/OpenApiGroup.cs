@@ -16,9 +16,9 @@ public static class OpenApiGroup
 
     public static Dictionary<string, OpenApiInfo> OpenApiInfos { get; } = new()
     {
-        {"v1" , new OpenApiInfo(){Version = "v1", Title = Assembly.GetEntryAssembly()!.GetName().Name}},
-        { "internal" ,new (){Version = "internal", Title = "内部接口"}},
-        {"sys"  , new (){Version = "sys", Title = "系统接口"}},
-        {"debug", new (){ Version = "debug", Title = "DEBUG接口"}},
+        {Api , new OpenApiInfo(){Version = Api, Title = Assembly.GetEntryAssembly()!.GetName().Name}},
+        { Internal ,new (){Version = Internal, Title = "内部接口"}},
+        {Sys  , new (){Version = Sys, Title = "系统接口"}},
+        {Debug, new (){ Version = Debug, Title = "DEBUG接口"}},
     };
 }

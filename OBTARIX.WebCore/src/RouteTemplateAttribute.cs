@@ -11,7 +11,7 @@ namespace OBTARIX.WebCore;
 [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
 public class ControllerRouteTemplateAttribute : RouteAttribute
 {
-    public ControllerRouteTemplateAttribute() : base( "/api/[controller]" )
+    public ControllerRouteTemplateAttribute() : base( Constants.DefaultRouteTemplate )
     {
     }
 

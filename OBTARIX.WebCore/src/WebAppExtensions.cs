@@ -131,31 +131,6 @@ public static class WebAppExtensions
 		return app;
 	}
 
-	internal class CustomerExceptionFilter(ILogger<CustomerExceptionFilter> logger) : IAsyncExceptionFilter, IExceptionFilter
-	{
-		public void OnException(ExceptionContext context)
-		{
-			HandleException(context);
-		}
-
-		public Task OnExceptionAsync(ExceptionContext context)
-		{
-			HandleException(context);
-			return Task.CompletedTask;
-		}
-
-		private void HandleException(ExceptionContext context)
-		{
-			if (!context.ExceptionHandled)
-			{
-				context.Result = new BadRequestObjectResult(context.Exception.Message);
-				logger.LogError(context.Exception.Message);
-			}
-
-			context.ExceptionHandled = true;
-		}
-	}
-
 	/// <summary>
 	/// 动作过滤器,自动处理DI类的前后拦截过滤，Order越小，越先执行，越后执行
 	/// </summary>

@@ -11,7 +11,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// APP自动升级管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysAppInstallerController : GeneralController<SysAppInstaller, SysAppInstallerQueryModel>
 {
     /// <summary>

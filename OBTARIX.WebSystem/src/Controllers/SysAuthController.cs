@@ -15,7 +15,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// <summary>
 /// 授权/鉴权
 /// </summary>
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 [Authorize]
 public class SysAuthController : GeneralController
 {
@@ -46,7 +46,7 @@ public class SysAuthController : GeneralController
     [AllowAnonymous]
     public async Task<bool> CaptchaEnabled()
     {
-        return (await this.GetConfigAsync("sys_captcha", true)).ToSafeBool();
+        return (await this.GetConfigAsync(CachePrefix.SysCaptcha, true)).ToSafeBool();
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ public class SysAuthController : GeneralController
     [AllowAnonymous]
     public async Task<string> Login(UserLoginByPhone model)
     {
-        var enableCaptcha = (await this.GetConfigAsync("sys_captcha", true)).ToSafeBool();
+        var enableCaptcha = (await this.GetConfigAsync(CachePrefix.SysCaptcha, true)).ToSafeBool();
 
         if (enableCaptcha)
         {
@@ -167,7 +167,7 @@ public class SysAuthController : GeneralController
             if (orgs.Count > 0)
             {
                 var orgIds = string.Join(",", orgs.SelectMany(p => TreeToArrayBFS(p)).Select(p => p.Id).Distinct());
-                otherClaims.Add(new Claim("OrgIds", orgIds));
+                otherClaims.Add(new Claim(ClaimsConstant.OrgIds, orgIds));
             }
         }
         // - 自定义权限选项
@@ -180,11 +180,11 @@ public class SysAuthController : GeneralController
             {
                 permissions.Add(per.Key, per.Select(p => p.DictValue).ToArray());
             }
-            otherClaims.Add(new Claim("CustomPermissions", permissions.ToJsonString()));
+            otherClaims.Add(new Claim(ClaimsConstant.CustomPermissions, permissions.ToJsonString()));
         }
 
-        var tokenExpire = this.GetConfig("sys_token_expire").ToSafeInt(3600);
-        var tokenSlidingExpire = this.GetConfig("sys_token_sliding_expire").ToSafeBool(false);
+        var tokenExpire = this.GetConfig(CachePrefix.SysTokenExpire).ToSafeInt(3600);
+        var tokenSlidingExpire = this.GetConfig(CachePrefix.SysTokenSlidingExpire).ToSafeBool(false);
         return InternalLogin(entity, tokenExpire, tokenSlidingExpire, out _, [.. otherClaims]);
     }
 
@@ -223,14 +223,14 @@ public class SysAuthController : GeneralController
         user.SysRoles?.ForEach(role => finalDataScope |= role.DataScope);
         
         claims = [
-            new Claim("Id", user.Id.ToString()),
-            new Claim("Name", user.Name),
-            new Claim("TenantId", $"{(user.TenantId.HasValue ? $"{user.TenantId}" : "")}"),
-            new Claim("OrgId", $"{(user.OrgId.HasValue ? $"{user.OrgId}" : "")}"),
-            new Claim("OrgName", $"{user.SysOrg?.Name??""}"),
-            new Claim("Super", $"{user.AccountType == AccountTypeEnum.SuperAdmin}"),
-            new Claim("Identifier", identity.Identifier),
-            new Claim("DataScope", $"{(int)finalDataScope}"),
+            new Claim(ClaimsConstant.UserId, user.Id.ToString()),
+            new Claim(ClaimsConstant.UserName, user.Name),
+            new Claim(ClaimsConstant.TenantId, $"{(user.TenantId.HasValue ? $"{user.TenantId}" : "")}"),
+            new Claim(ClaimsConstant.OrgId, $"{(user.OrgId.HasValue ? $"{user.OrgId}" : "")}"),
+            new Claim(ClaimsConstant.OrgName, $"{user.SysOrg?.Name??""}"),
+            new Claim(ClaimsConstant.Super, $"{user.AccountType == AccountTypeEnum.SuperAdmin}"),
+            new Claim(ClaimsConstant.Identifier, identity.Identifier),
+            new Claim(ClaimsConstant.DataScope, $"{(int)finalDataScope}"),
             .. otherClaims
         ];
         var token = Extensions.CreateJwtSecurityToken(claims, jwtConfig.AccessSecret, jwtConfig.Issuer, jwtConfig.Audience, out var jwtSecurityToken);

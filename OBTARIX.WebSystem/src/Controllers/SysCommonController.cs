@@ -14,7 +14,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 公共
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysCommonController : GeneralController
 {
     [HttpGet]

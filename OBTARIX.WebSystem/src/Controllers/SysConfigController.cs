@@ -14,7 +14,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 系统配置
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysConfigController : GeneralController<SysConfig, KeywordPaging>
 {
     /// <summary>

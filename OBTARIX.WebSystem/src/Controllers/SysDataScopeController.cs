@@ -26,7 +26,7 @@ public class SysDataScopeQueryModel : KeywordPaging
 /// 数据权限管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysDataScopeController : GeneralController<SysDataScope, SysDataScopeQueryModel>
 {
 

@@ -32,7 +32,7 @@ public class SysDictQueryModel : KeywordAndStatusPaging
 /// 字典管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysDictController : GeneralController<SysDict, SysDictQueryModel>
 {
     protected override ISugarQueryable<SysDict> ApplyQueryConditions(ISugarQueryable<SysDict> queryable, SysDictQueryModel model)

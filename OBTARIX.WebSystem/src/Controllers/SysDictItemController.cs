@@ -23,7 +23,7 @@ public class SysDictItemQueryModel : KeywordAndStatusPaging
 /// 字典项管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysDictItemController : GeneralController<SysDictItem, SysDictItemQueryModel>
 {
     protected override ISugarQueryable<SysDictItem> ApplyQueryConditions(ISugarQueryable<SysDictItem> queryable, SysDictItemQueryModel model)

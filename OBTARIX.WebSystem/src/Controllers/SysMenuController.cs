@@ -11,7 +11,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 系统菜单管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysMenuController : GeneralController<SysMenu, SysMenuQueryModel>
 {
     protected override ISugarQueryable<SysMenu> ApplyQueryConditions(ISugarQueryable<SysMenu> queryable, SysMenuQueryModel model)

@@ -36,7 +36,7 @@ public class SysOperationLogQueryModel : KeywordAndStatusPaging
 /// 操作日志Api
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysOperationLogController : GeneralController<SysOperationLog, SysOperationLogQueryModel>
 {
     protected override ISugarQueryable<SysOperationLog> ApplyQueryConditions(ISugarQueryable<SysOperationLog> queryable, SysOperationLogQueryModel model)

@@ -12,7 +12,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 机构管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysOrgController : GeneralController<SysOrg, KeywordPaging>
 {
     protected override ISugarQueryable<SysOrg> ApplyQueryConditions(ISugarQueryable<SysOrg> queryable, KeywordPaging model)

@@ -10,7 +10,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 角色Api
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysRoleController : GeneralController<SysRole, KeywordPaging>
 {
     protected override ISugarQueryable<SysRole> ApplyQueryConditions(ISugarQueryable<SysRole> queryable, KeywordPaging model)

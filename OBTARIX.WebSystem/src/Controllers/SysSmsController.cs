@@ -8,7 +8,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 短信
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysSmsController : GeneralController
 {
     /// <summary>

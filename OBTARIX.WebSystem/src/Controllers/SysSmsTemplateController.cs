@@ -9,7 +9,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 短信模板
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysSmsTemplateController : GeneralController
 {
     public class SmsTemplatePaging : KeywordPaging

@@ -9,7 +9,7 @@ namespace OBTARIX.WebSystem.Controllers
     /// <summary>
     /// 租户controller
     /// </summary>
-    [Authorize, ApiExplorerSettings(GroupName = "sys")]
+    [Authorize, ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
     public class SysTenantController : GeneralController<SysTenant, KeywordAndStatusPaging>
     {
         protected override ISugarQueryable<SysTenant> ApplyQueryConditions
@@ -48,7 +48,7 @@ namespace OBTARIX.WebSystem.Controllers
             long tenantId = SnowFlakeSingle.Instance.NextId(), identityId = SnowFlakeSingle.Instance.NextId(),
                 commonRoleId = SnowFlakeSingle.Instance.NextId();
             var salt = Extensions.RandomString(12);
-            var passwd = await this.GetConfigAsync("sys_password");
+            var passwd = await this.GetConfigAsync(CachePrefix.SysPassword);
             var credential = Extensions.GetMD5(passwd).Salt(salt);
 
             var tenant = new SysTenant()
@@ -87,7 +87,7 @@ namespace OBTARIX.WebSystem.Controllers
                 new SysUserRole()
                 {
                     UserId = userId,
-                    RoleId = 1300000000202L
+                    RoleId = Constants.DefaultAdminRoleId
                 },
                 new SysUserRole()
                 {

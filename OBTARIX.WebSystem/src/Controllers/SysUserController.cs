@@ -9,7 +9,7 @@ namespace OBTARIX.WebSystem.Controllers
     /// <summary>
     /// 用户controller
     /// </summary>
-    [Authorize, ApiExplorerSettings(GroupName = "sys")]
+    [Authorize, ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
     public class SysUserController : GeneralController
     {
         #region 查询相关
@@ -98,7 +98,7 @@ namespace OBTARIX.WebSystem.Controllers
                 }
 
                 var salt = Extensions.RandomString(12);
-                string passwd = await this.GetConfigAsync("sys_password");
+                string passwd = await this.GetConfigAsync(CachePrefix.SysPassword);
 
                 var credential = Extensions.GetMD5(passwd).Salt(salt);
                 var userEntity = info.Adapt<SysUser>();
@@ -268,7 +268,7 @@ namespace OBTARIX.WebSystem.Controllers
 
             var user = identity.User;
 
-            identity.Credential = Extensions.GetMD5(await this.GetConfigAsync("sys_password")).Salt(identity.Salt);
+            identity.Credential = Extensions.GetMD5(await this.GetConfigAsync(CachePrefix.SysPassword)).Salt(identity.Salt);
 
             await Db.Updateable(identity).ExecuteCommandAsync();
         }

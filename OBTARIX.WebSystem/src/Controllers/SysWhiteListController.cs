@@ -17,7 +17,7 @@ namespace OBTARIX.WebSystem.Controllers;
 /// 白名单管理
 /// </summary>
 [Authorize]
-[ApiExplorerSettings(GroupName = "sys")]
+[ApiExplorerSettings(GroupName = OpenApiGroup.Sys)]
 public class SysWhiteListController : GeneralController<SysWhiteList, SysWhiteListQueryModel>
 {
     /// <summary>

@@ -12,8 +12,8 @@ public class SysIdentitySeedData : IEntitySeedData<SysIdentity>
         var salt = OBTARIX.WebCore.Extensions.RandomString(12);
         return [
             new SysIdentity {
-                Id = 1300000001111,
-                UserId = 1300000000111,
+                Id = Constants.DefaultIdentityId,
+                UserId = Constants.DefaultUserId,
                 Identifier = "superadmin",
                 Credential = OBTARIX.WebCore.Extensions.GetMD5("123456", true).Salt(salt),
                 Salt = salt

@@ -9,9 +9,9 @@ public class SysOrgSeedData : IEntitySeedData<SysOrg>
     {
         return [
             new SysOrg {
-                Id = 1300000000101,
-                DirectorId = 1300000000111,
-                TenantId = 1300000000001,
+                Id = Constants.DefaultOrgId,
+                DirectorId = Constants.DefaultUserId,
+                TenantId = Constants.DefaultTenantId,
                 ParentId = 0,
                 Name = "星河数码",
                 OrderNo = 1,

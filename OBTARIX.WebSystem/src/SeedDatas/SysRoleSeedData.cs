@@ -9,8 +9,8 @@ public class SysRoleSeedData : IEntitySeedData<SysRole>
     {
         return [
             new SysRole {
-                Id = 1300000000201,
-                TenantId = 1300000000001,
+                Id = Constants.DefaultSuperRoleId,
+                TenantId = Constants.DefaultTenantId,
                 Code = "super_role",
                 Name = "超级管理员",
                 DataScope = DataScopeEnum.All,
@@ -19,8 +19,8 @@ public class SysRoleSeedData : IEntitySeedData<SysRole>
                 Remark = "系统默认"
             },
             new SysRole {
-                Id = 1300000000202,
-                TenantId = 1300000000001,
+                Id = Constants.DefaultAdminRoleId,
+                TenantId = Constants.DefaultTenantId,
                 Code = "admin_role",
                 Name = "系统管理员",
                 DataScope = DataScopeEnum.All,
