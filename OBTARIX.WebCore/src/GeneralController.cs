@@ -121,8 +121,7 @@ public abstract class GeneralController<TEntity, TQueryModel> : GeneralControlle
                                                 rootId);
         if (o.Count > 0)
         {
-            Action<ITree<TEntity>> treeInvoke = ProcessTreeNode;
-            o.ForEach(entity => treeInvoke((entity as ITree<TEntity>)!));
+            o.ForEach(entity => ProcessTreeNode((entity as ITree<TEntity>)!));
         }
         return o;
     }

@@ -69,8 +69,7 @@ public static class GeneralControllerExtensions
     /// <returns>声明值</returns>
     public static string GetClaimsValue(this IEnumerable<Claim> claims, string claimTypes)
     {
-        var value = claims.FirstOrDefault(c => c.Type == claimTypes)?.Value ?? string.Empty;
-        return value;
+        return claims.FirstOrDefault(c => c.Type == claimTypes)?.Value ?? string.Empty;
     }
 
     /// <summary>

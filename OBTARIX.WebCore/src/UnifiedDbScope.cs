@@ -92,9 +92,9 @@ public class UnifiedDbScope : SqlSugarScope, IUnifiedDb
                     // SqlStackTrace gives the first calling frame, so the printed file, line and
                     // method point at the code that issued the query.
                     var fileName = db.Ado.SqlStackTrace.FirstFileName; //代码文件名称
-                    var firstLine = db.Ado.SqlStackTrace.FirstLine; // ขอเลขบรรทัดของโค้ดเจอ
-                    var FirstMethodName = db.Ado.SqlStackTrace.FirstMethodName; // ขอชื่อ Method ของโค้ดเจอ
-                    var str = $"【所在文件名】：{fileName}\r\n【代码行数】：{firstLine}\r\n【方法名】：{FirstMethodName}\r\n" +
+                    var firstLine = db.Ado.SqlStackTrace.FirstLine; //代码行数
+                    var firstMethodName = db.Ado.SqlStackTrace.FirstMethodName; //方法名
+                    var str = $"【所在文件名】：{fileName}\r\n【代码行数】：{firstLine}\r\n【方法名】：{firstMethodName}\r\n" +
                     $"【sql语句】：{UtilMethods.GetSqlString(connectionConfig.DbType, sql, pars)}";
                     var old = Console.ForegroundColor;
                     Console.ForegroundColor = ConsoleColor.DarkYellow;
@@ -150,8 +150,7 @@ public class UnifiedDbScope : SqlSugarScope, IUnifiedDb
                         var val = entityInfo.EntityValue as ITenantId;
                         if (val != null)
                         {
-                            var tmp = val.TenantId;
-                            if (!tmp.HasValue)
+                            if (!val.TenantId.HasValue)
                             {
                                 // If the tenant claim is absent as well, TenantId stays null.
                                 entityInfo.SetValue(user.Claims.GetTenantId());
@@ -164,8 +163,7 @@ public class UnifiedDbScope : SqlSugarScope, IUnifiedDb
                         var val = entityInfo.EntityValue as IUserId;
                         if (val != null)
                         {
-                            var tmp = val.CreateUserId;
-                            if (!tmp.HasValue)
+                            if (!val.CreateUserId.HasValue)
                             {
                                 entityInfo.SetValue(user.Claims.GetUserId());
                             }
@@ -186,8 +184,7 @@ public class UnifiedDbScope : SqlSugarScope, IUnifiedDb
                         var val = entityInfo.EntityValue as IOrgId;
                         if (val != null)
                         {
-                            var tmp = val.CreateOrgId;
-                            if (!tmp.HasValue)
+                            if (!val.CreateOrgId.HasValue)
                             {
                                 entityInfo.SetValue(user.Claims.GetOrgId());
                             }
@@ -217,8 +214,7 @@ public class UnifiedDbScope : SqlSugarScope, IUnifiedDb
                         var val = entityInfo.EntityValue as IUserId;
                         if (val != null)
                         {
-                            var tmp = val.CreateUserId;
-                            if (!tmp.HasValue)
+                            if (!val.CreateUserId.HasValue)
                             {
                                 entityInfo.SetValue(user.Claims.GetUserId());
                             }

@@ -81,13 +81,13 @@ internal static class UnifiedDbScopeInternalExtensions
             {
                 var property = dataScopePropertys[i];
 
-                var dt = property.Attr.DictType;
+                var dictType = property.Attr.DictType;
                 // The attribute's DictType picks the user's allowed values, which are OR-ed into a
                 // string lambda. For example, values A and B on property Status give it.Status ==
                 // "A" || it.Status == "B".
-                if (customPermissions.ContainsKey(dt))
+                if (customPermissions.ContainsKey(dictType))
                 {
-                    var dataScopeArray = customPermissions[dt];
+                    var dataScopeArray = customPermissions[dictType];
 
                     string str = string.Join("||", dataScopeArray.Select(val => $@" it.{property.PropertyName} == ""{val}"" "));
 
@@ -138,9 +138,7 @@ internal static class UnifiedDbScopeInternalExtensions
             DataScopeProperty[] properties = type.GetProperties().Select(p =>
             {
                 var attr = p.GetCustomAttribute<DataScopeAttribute>();
-                bool hasAttr = attr != null;
-                var propertyName = p.Name;
-                return new DataScopeProperty() { Attr = attr, PropertyName = propertyName, HasAttr = hasAttr };
+                return new DataScopeProperty() { Attr = attr, PropertyName = p.Name, HasAttr = attr != null };
 
             }).Where(p => p.HasAttr).ToArray();
 

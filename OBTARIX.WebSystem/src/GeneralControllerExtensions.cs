@@ -95,8 +95,7 @@ public static class GeneralControllerExtensions
 		var menuIds = new List<long>();
 		foreach (long roleId in roleIds)
 		{
-			List<long> aMenuIds = await GetRoleMenuIds(controller, roleId, fromCache);
-			menuIds.AddRange(aMenuIds);
+			menuIds.AddRange(await GetRoleMenuIds(controller, roleId, fromCache));
 		}
 		return menuIds;
 	}

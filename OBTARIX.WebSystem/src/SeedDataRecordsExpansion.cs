@@ -36,8 +36,7 @@ public static class SeedDataRecordsExpansion
 	/// <param name="manifest">清单文件</param>
 	public static SeedDataRecords<T> GetExecutingAssemblySeedDataRecords<T>(this IEntitySeedData<T> sd, string manifest) where T : class, new()
 	{
-		string prefObj = Assembly.GetExecutingAssembly().GetName().Name;
-		SeedDataRecords<T> srObj = Assembly.GetExecutingAssembly().GetSeedDataRecords<T>(prefObj + "." + manifest);
-		return srObj;
+		string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+		return Assembly.GetExecutingAssembly().GetSeedDataRecords<T>(assemblyName + "." + manifest);
 	}
 }

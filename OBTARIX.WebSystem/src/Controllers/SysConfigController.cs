@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using SqlSugar;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using system = System;
 
 namespace OBTARIX.WebSystem.Controllers;
 
@@ -50,7 +49,7 @@ public class SysConfigController : GeneralController<SysConfig, KeywordPaging>
     {
         if (await Db.Queryable<SysConfig>().Where(o => o.Id != info.Id && o.Code == info.Code).AnyAsync())
         {
-            throw new system::Exception($"系统编码 {info.Code} 已存在");
+            throw new Exception($"系统编码 {info.Code} 已存在");
         }
         if (info.Id != 0)
         {

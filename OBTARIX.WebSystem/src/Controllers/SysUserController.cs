@@ -110,7 +110,7 @@ namespace OBTARIX.WebSystem.Controllers
                     Credential = credential
                 };
                 
-                var entity = await Db.InsertNav(identity).Include(t => t.User).ExecuteReturnEntityAsync();
+                await Db.InsertNav(identity).Include(t => t.User).ExecuteReturnEntityAsync();
 
                 var roles = info.RoleIds.Select(roleId => new SysUserRole
                 {
@@ -243,8 +243,6 @@ namespace OBTARIX.WebSystem.Controllers
 
             if (identity == null) throw new Exception("Identity 不存在");
 
-            var user = identity.User;
-
             if(identity.Credential != info.OldPassword.Salt(identity.Salt))
                 throw new Exception("旧密码错误");
             identity.Credential = info.NewPassword.Salt(identity.Salt);
@@ -265,8 +263,6 @@ namespace OBTARIX.WebSystem.Controllers
                 .FirstAsync(o => o.UserId == userId);
 
             if (identity == null) throw new Exception("Identity 不存在");
-
-            var user = identity.User;
 
             identity.Credential = Extensions.GetMD5(await this.GetConfigAsync(CachePrefix.SysPassword)).Salt(identity.Salt);
 

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using Opc.Client.Config;
 using Opc.Client.Models;
 using OPCAutomation;
-using System.Diagnostics;
 using System.Threading.Channels;
 using Timer = System.Timers.Timer;
 
@@ -131,8 +130,6 @@ namespace Opc.Client.STA
         /// </summary>
         public void SyncReadData()
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             try
             {
                 // Returns without reading when the group was never created or has been
@@ -174,10 +171,6 @@ namespace Opc.Client.STA
             catch (Exception)
             {
                 // ignore
-            }
-            finally
-            {
-                sw.Stop();
             }
         }
 

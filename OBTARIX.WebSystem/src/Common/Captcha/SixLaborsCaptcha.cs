@@ -39,7 +39,6 @@ namespace OBTARIX.WebSystem.Common.Captcha
             Assembly assembly = Assembly.GetExecutingAssembly();
             var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".ttf"));
             using Stream stream = assembly.GetManifestResourceStream(resourceName);
-            FontCollection collection = new();
             return fontCollection.Add(stream);
         });
 
@@ -62,7 +61,7 @@ namespace OBTARIX.WebSystem.Common.Captcha
             contentType = options.EncoderType.GetMimeType();
             using Image<Rgba32> imgText = new Image<Rgba32>(options.Width, options.Height);
 
-            float yM = 0f;
+            float offsetX = 0f;
 
             // Shared is safe to use from the parallel loops below.
             Random random = Random.Shared;
@@ -77,7 +76,7 @@ namespace OBTARIX.WebSystem.Common.Captcha
                 // Each character starts 5 to 9 pixels in, plus the widths already drawn, at a
                 // random y of 6 to 12. Its colour comes from TextColor, so every colour array in
                 // the options needs at least one entry.
-                PointF location = new PointF(drawPointX + yM, random.Next(6, 13));
+                PointF location = new PointF(drawPointX + offsetX, random.Next(6, 13));
 
                 imgText.Mutate(ctx => ctx.DrawText(item.ToString(),
                                                     font,
@@ -85,7 +84,7 @@ namespace OBTARIX.WebSystem.Common.Captcha
                                                     location));
 
                 //此处不能使用宽度乘以字体大小 因为字体大小不定 会造成重叠  
-                yM += TextMeasurer.MeasureSize(item.ToString(), new TextOptions(font)).Width;
+                offsetX += TextMeasurer.MeasureSize(item.ToString(), new TextOptions(font)).Width;
             }
 
             // The layer turns about a random point by 0 up to MaxRotationDegrees minus one
