@@ -180,11 +180,11 @@ public static class WebAppExtensions
 	{
 		public override async Task MessageReceived(MessageReceivedContext context)
 		{
-			// 🔍 检查当前端点是否需要认证
+			// 检查当前端点是否需要认证
 			var endpoint = context.HttpContext.GetEndpoint();
 			var hasAuthorize = endpoint?.Metadata.GetMetadata<IAuthorizeData>();
 
-			// 💡 只有需要认证的端点才调用hooks
+			// 只有需要认证的端点才调用hooks
 			if (hasAuthorize != null)
 			{
 				var service = context.HttpContext.RequestServices;

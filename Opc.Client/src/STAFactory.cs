@@ -20,7 +20,7 @@ namespace Opc.Client
         public static STAThreadChannel Create(OpcConfig config)
         {
             var channel = new STAThreadChannel(config);
-            channel.Start(); // ✅ 创建完立即启动
+            channel.Start(); // 创建完立即启动
             return channel;
         }
     }

@@ -228,12 +228,12 @@ namespace Opc.Client.STA
             // read's batch gets its own task, so ordering between batches is not enforced here.
             if (dataItems.Count > 0)
             {
-                // ✅ 下沉到 Task.Run（异步发送）
+                // 下沉到 Task.Run（异步发送）
                 Task.Run(async () =>
                 {
                     try
                     {
-                        // ✅ 推送到 Channel
+                        // 推送到 Channel
                         foreach (var item in dataItems)
                         {
                             // With the bounded DropOldest channel, a full queue discards its
