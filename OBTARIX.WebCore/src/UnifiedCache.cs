@@ -83,7 +83,7 @@ public class UnifiedCacheDecorator : IUnifiedCache
     /// </summary>
     public void SetAccessToken( JwtSecurityToken accessToken, string dataId, DistributedCacheEntryOptions cacheEntryOptions )
     {
-        _decorated.SetString( AccessTokenPrefix +":"+ accessToken.RawSignature, dataId, cacheEntryOptions );
+        _decorated.SetString( accessToken.CacheKey(), dataId, cacheEntryOptions );
     }
 
 	/// <summary>
@@ -92,7 +92,7 @@ public class UnifiedCacheDecorator : IUnifiedCache
 	/// </summary>
 	public bool AccessTokenExists( JwtSecurityToken accessToken )
     {
-        return this.KeyExists( AccessTokenPrefix +":"+ accessToken.RawSignature );
+        return this.KeyExists( accessToken.CacheKey() );
     }
 }
 
