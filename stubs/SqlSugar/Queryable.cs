@@ -1,9 +1,10 @@
 /*
  * Replacement of SqlSugar (not served here): the query builder the project calls. Conditions,
  * order and projection become an EF Core LINQ query run on SQLite; the client's filters join in at
- * run time unless cleared; navigation members inside conditions become subqueries and string
- * Contains becomes LIKE, which SQLite matches regardless of ASCII case; Includes loads
- * related rows with further queries; ToTree builds the tree from the rows read.
+ * run time unless cleared; navigation members inside conditions become subqueries on the related
+ * table without its filters, and string Contains becomes LIKE, which SQLite matches regardless of
+ * ASCII case; Includes loads related rows with further queries; ToTree builds the tree from the
+ * rows read.
  */
 using System.Collections;
 using System.Linq.Expressions;
@@ -209,8 +210,8 @@ internal sealed class SugarQueryable<T>(SqlSugarClient client, Func<SugarContext
 
 /// <summary>
 /// Turns a one-to-one navigation member inside a condition, such as t.Role.Status, into a
-/// subquery on the related table keyed by the entity's own key property, and s.Contains(x) on
-/// strings into s LIKE '%' || x || '%', as SqlSugar writes it.
+/// subquery on the related table keyed by the entity's own key property, without that table's
+/// filters, and s.Contains(x) on strings into s LIKE '%' || x || '%', as SqlSugar writes it.
 /// </summary>
 internal sealed class NavRewriter(SugarContext ctx) : ExpressionVisitor
 {
@@ -243,7 +244,7 @@ internal sealed class NavRewriter(SugarContext ctx) : ExpressionVisitor
                 fk = Expression.Convert(fk, common);
                 pk = Expression.Convert(pk, common);
             }
-            var set = ctx.Client.Filtered(ctx, target, false, []).Expression;
+            var set = ctx.SetOf(target).Expression;
             var where = Expression.Call(typeof(Queryable), nameof(Queryable.Where), [target], set, Expression.Quote(Expression.Lambda(Expression.Equal(pk, fk), y)));
             var select = Expression.Call(typeof(Queryable), nameof(Queryable.Select), [target, node.Type], where, Expression.Quote(Expression.Lambda(Expression.MakeMemberAccess(y, node.Member), y)));
             return Expression.Call(typeof(Queryable), nameof(Queryable.FirstOrDefault), [node.Type], select);

@@ -17,6 +17,8 @@ public class TenantScopeTests(HostFixture host)
         Assert.Equal("租户-Acme", (string?)tenant["user"]!["name"]);
 
         var tenantAdmin = await host.Login("13700000001");
+        // Its binding to the default tenant's admin role grants that role's permissions.
+        Assert.Contains("user:page", (await tenantAdmin.Get("/api/SysMenu/Granted/Permission"))!.AsArray().Select(p => (string?)p));
         Assert.Contains("仅支持超级管理员添加租户", await tenantAdmin.Fails(HttpMethod.Post, "/api/SysTenant/Add", new { name = "Other", phone = "13700000002" }));
         var roles = (await tenantAdmin.Get("/api/SysRole/List"))!.AsArray();
         Assert.Equal("通用", (string?)roles.Single()!["name"]);
